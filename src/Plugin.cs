@@ -11,8 +11,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.SceneManagement;
 
-namespace ValheimRaces
-{
     [BepInPlugin(ModGUID, ModName, "2.9.6")]
     public partial class ValheimRacesPlugin : BaseUnityPlugin
     {
@@ -562,4 +560,3 @@ namespace ValheimRaces
             return nv;
         }
     }
-}

@@ -803,3 +803,14 @@ public static class RaceAltarUI
         }
     }
 }
+
+/// <summary>
+/// Fica no canvas do Altar (criado por RaceAltarUI.EnsureCanvas): com um painel aberto, Esc fecha.
+/// </summary>
+public class RaceAltarUIDriver : MonoBehaviour
+{
+    private void Update()
+    {
+        if (RaceAltarUI.IsOpen && Input.GetKeyDown(KeyCode.Escape)) RaceAltarUI.Close();
+    }
+}

@@ -186,6 +186,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
 
         CreateTextConfigs();
         CreateRaceConfigs();
+        MainConfigFile.SettingChanged += OnConfigurationSynchronized;
 
         EyeGlowPeak = SyncedConfig("Geral","BrilhoOlho", 1f,
             "Intensidade do brilho do olho (emissão), igual pra todas as raças. " +
@@ -344,7 +345,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
 
     private void OnDestroy()
     {
-        harmony.UnpatchSelf();
+        harmony.UnpatchAll(harmony.Id);
     }
 
     private void Update()

@@ -9,7 +9,6 @@ using System.IO;
 using UnityEngine;
 using HarmonyLib;
 
-[BepInPlugin("valheim.races", "Valheim Races", "2.9.6")]
 public partial class ValheimRacesPlugin : BaseUnityPlugin
 {
     private static Vector3 BlendRaceHueWithBrightness(Vector3 raceColorVec, Vector3 brightnessSourceVec, float minBrightness = 0.55f, float maxBrightness = 1.0f)

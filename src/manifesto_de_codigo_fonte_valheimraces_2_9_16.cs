@@ -10,7 +10,6 @@ using ServerSync;
 using UnityEngine;
 using UnityEngine.UI;
 
-[BepInPlugin("valheim.races", "Valheim Races", "2.9.6")]
 public partial class ValheimRacesPlugin : BaseUnityPlugin
 {
     // Registra os RPCs do mod assim que o ZRoutedRpc ficar disponível, uma vez por instância
@@ -545,16 +544,16 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
     /// mexer na lógica. Separados das constantes internas (IDs da raça).
     private void CreateRaceNameTexts()
     {
-        cn(RaceElf,      "Elfos da Luz");
-        cn(RaceDarkElf,  "Elfos das Sombras");
-        cn(RaceDwarf,    "Dvergar");
-        cn(RaceHuman,    "Humanos");
-        cn(RaceJotun,    "Jötnar");
-        cn(RaceEfrit,    "Muspell");
-        cn(RaceOrc,      "Orcs");
-        cn(RaceValhallaKnight,  "Cavaleiro de Valhalla");
-        cn(RaceAesir,    "Æsir");
-        cn(RaceVanir,    "Vanir");
+        RegisterRaceName(RaceElf,      "Elfos da Luz");
+        RegisterRaceName(RaceDarkElf,  "Elfos das Sombras");
+        RegisterRaceName(RaceDwarf,    "Dvergar");
+        RegisterRaceName(RaceHuman,    "Humanos");
+        RegisterRaceName(RaceJotun,    "Jötnar");
+        RegisterRaceName(RaceEfrit,    "Muspell");
+        RegisterRaceName(RaceOrc,      "Orcs");
+        RegisterRaceName(RaceValhallaKnight,  "Cavaleiro de Valhalla");
+        RegisterRaceName(RaceAesir,    "Æsir");
+        RegisterRaceName(RaceVanir,    "Vanir");
     }
 
     // Retorna o ConfigEntry ligado ao arquivo de texto, e já registra no ServerSync como

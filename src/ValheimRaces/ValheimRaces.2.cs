@@ -566,7 +566,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
         return new Color(v.x, v.y, v.z, 1f);
     }
 
-    private Transform FindHead(Transform t, int depth)
+    private Transform FindHead(Transform t, int depth = 0)
     {
         if (t == null || depth > FindHeadMaxDepth) return null;
 

@@ -177,7 +177,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
                 try
                 {
                     var fieldInfo = typeof(ObjectDB).GetField("m_items",
-                        BindingFlags.NonPublic | BindingFlags.Instance);
+                        BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
 
                     var items = fieldInfo?.GetValue(ObjectDB.instance) as List<GameObject>;
 
@@ -411,7 +411,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
                 return false;
             }
 
-            ResetRace(target, pushZdoImmediately: true);
+            ResetRace(target, true);
             args.Context.AddString(Fmt(Text_RacaRemovida.Value, target.GetPlayerName()));
             return true;
         });
@@ -516,7 +516,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
         // skin, pra poder voltar a ela depois.
         if (RaceUsesForcedSkin(race)) Instance.CacheOriginalSkinIfNeeded(p);
 
-        Instance.SetRace(p, race, pushZdoImmediately: true, reapply: true);
+        Instance.SetRace(p, race, true, true);
         Instance.ApplyRaceWithDelays(p);
         TopOffVitals(p);
 

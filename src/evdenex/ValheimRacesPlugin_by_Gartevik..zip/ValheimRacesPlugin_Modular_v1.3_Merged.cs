@@ -31,8 +31,6 @@ public partial class ValheimRacesPlugin
 
 
 	private static void AddStatLine(string label, string Value, ref DescriptionScope a) {a.parts.Add(label + ": <color=#E8A33D>" + Value + "</color>");}
-	private const string ColorAbilityBuff = "#8CFF8C";
-	private const string ColorAbilityDebuff = "#FF8C8C";
 
 	private static void AddAbilityLine(string label, string Value, bool isDebuff, ref DescriptionScope a)
 	{
@@ -53,8 +51,6 @@ public partial class ValheimRacesPlugin
 	AddStatLine(label, string.Format("{0}{1:0}", value > 0f ? "+" : "", value), ref a);
 }
 
-
-	public static readonly Dictionary<string, ConfigEntry<string>> RaceNameTexts;
 
 	private void RegisterRaceName(string id, string defaultName)
 	{

@@ -340,11 +340,6 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
         }
     }
 
-    private class RaceAuraTag : MonoBehaviour
-    {
-        public string SourcePrefabName;
-    }
-
     [HarmonyPatch(typeof(Humanoid), "BlockAttack", new Type[] { typeof(HitData), typeof(Character) })]
     private static class RaceBlockAuraOnBlockPatch
     {
