@@ -751,6 +751,14 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
     public static void TopOffVitals(Player p)
     {
         if (p == null || FillVitalsOnTransform == null || !FillVitalsOnTransform.Value) return;
+        // The new maxima reach the player at the game's next SetMaxHealth/Stamina/Eitr (its food update, at most 1 s away).
+        Instance?.StartCoroutine(TopOffVitalsAfterMaxUpdate(p));
+    }
+
+    private static System.Collections.IEnumerator TopOffVitalsAfterMaxUpdate(Player p)
+    {
+        yield return Wait1;
+        if (p == null) yield break;
         try
         {
             p.SetHealth(p.GetMaxHealth());
