@@ -751,7 +751,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
     public static void TopOffVitals(Player p)
     {
         if (p == null || FillVitalsOnTransform == null || !FillVitalsOnTransform.Value) return;
-        // The new maxima reach the player at the game's next SetMaxHealth/Stamina/Eitr (its food update, at most 1 s away).
+        // Os novos máximos só chegam no próximo SetMaxHealth/Stamina/Eitr do jogo (update da comida, no máximo 1 s depois).
         Instance?.StartCoroutine(TopOffVitalsAfterMaxUpdate(p));
     }
 
