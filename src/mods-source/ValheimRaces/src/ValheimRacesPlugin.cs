@@ -550,7 +550,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
 
                 float damageDealt = __state - __instance.GetHealth();
                 if (damageDealt > 0f)
-                    attacker.Heal(damageDealt * attackerCfgLs.LifestealPercent, false);
+                    attacker.Heal(damageDealt * attackerCfgLs.LifestealPercent / 100f, false);
             }
             catch (Exception ex)
             {
