@@ -18,10 +18,10 @@ public class RaceStatsTests
         Bjorn.SetMaxHealth(Bjorn.m_baseHP);
         Bjorn.SetHealth(Bjorn.GetMaxHealth());
         Assert.Contains("Bjorn agora é ", string.Join("|", World.Run(race + " me")));
-        World.Seconds(0.2f);
+        World.Seconds(1.1f);  // the vitals are filled once the new maxima apply
     }
 
-    static Cfg Race(string race) => ValheimRacesPlugin.Races[race];
+    static Cfg Race(string race) { World.Ensure(); return ValheimRacesPlugin.Races[race]; }
 
     // A creature of the world (not a player) standing at the player's side.
     static Character Mob(float health = 1000f)
@@ -267,8 +267,9 @@ public class RaceStatsTests
             Assert.Equal(30f, Bjorn.GetStamina(), 3);
 
             Become("elfodaluz");
+            Bjorn.transform.position += new Vector3(1f, 0f, 0f);  // standing still from now on
             Bjorn.SetHealth(100f);
-            World.Seconds(4.2f);
+            World.Seconds(5.4f);
             Assert.Equal(105f, Bjorn.GetHealth(), 3);
 
             Become("elfodanoite");
@@ -366,8 +367,8 @@ public class RaceStatsTests
 
             // evolution when the config gives a next race and a threshold
             human.EvolvesTo = "orc"; human.EvolutionThreshold = 1f;
-            Become("humano");
             int shown = MessageHud.s_messages.Count;
+            Become("humano");
             World.Seconds(1.3f);
             Assert.Contains("Você evoluiu! Sentindo um poder ancestral tomar conta de você...", MessageHud.s_messages.Skip(shown));
             Bjorn.SetMaxHealth(25f);
