@@ -16,6 +16,9 @@ public class LoadTests
             Assert.Contains(section, main);
         Assert.Contains("TravarConfiguracoes", main);
         Assert.True(File.Exists(World.ConfigFile("valheim.races.Translation.cfg")));
+        Assert.Contains("Valheim Races 2.9.1 carregado!", File.ReadAllText(Path.Combine(World.Root, "BepInEx", "LogOutput.log")));
+        foreach (string command in new[] { "orc", "racareset", "valheim_reset_offline", "reloadracas", "listdolls", "R3T8Y1U6I4O9" })
+            Assert.True(Terminal.commands.ContainsKey(command.ToLowerInvariant()), command);
 
         Type[] patchClasses = typeof(ValheimRacesPlugin).Assembly.GetTypes()
             .Where(t => t.GetCustomAttributes(typeof(HarmonyPatch), false).Length > 0).ToArray();
