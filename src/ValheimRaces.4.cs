@@ -55,14 +55,17 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
         return result;
     }
 
-    private static Dictionary<HitData.DamageType, float> ParseTypeMultipliers(string text)
+    // "Nome:Número" com o nome de um enum (tipo de dano, bioma...).
+    private static Dictionary<T, float> ParseEnumFloats<T>(string text) where T : struct
     {
-        var result = new Dictionary<HitData.DamageType, float>();
+        var result = new Dictionary<T, float>();
         foreach (var kv in SplitPairs(text))
-            if (TryParseEnum(kv.Key, out HitData.DamageType type) && TryParseFloat(kv.Value, out float mult))
-                result[type] = mult;
+            if (TryParseEnum(kv.Key, out T key) && TryParseFloat(kv.Value, out float value))
+                result[key] = value;
         return result;
     }
+
+    private static Dictionary<HitData.DamageType, float> ParseTypeMultipliers(string text) => ParseEnumFloats<HitData.DamageType>(text);
 
     // Chave = nome do Skills.SkillType (comparado com hit.m_skill.ToString()).
     private static Dictionary<string, float> ParseSkillMultipliers(string text)
@@ -74,14 +77,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
         return result;
     }
 
-    private static Dictionary<Heightmap.Biome, float> ParseBiomeShifts(string text)
-    {
-        var result = new Dictionary<Heightmap.Biome, float>();
-        foreach (var kv in SplitPairs(text))
-            if (TryParseEnum(kv.Key, out Heightmap.Biome biome) && TryParseFloat(kv.Value, out float shift))
-                result[biome] = shift;
-        return result;
-    }
+    private static Dictionary<Heightmap.Biome, float> ParseBiomeShifts(string text) => ParseEnumFloats<Heightmap.Biome>(text);
 
     // ══════════════ TOOLTIP DA RAÇA ══════════════
     private static string Num(float v) => v.ToString("0.#", CultureInfo.InvariantCulture);
