@@ -647,6 +647,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
             RemoveHeadAttachmentDirect(head, "OrcTuskLower");
             RemoveHeadAttachmentDirect(player.transform, "Horn");
             RemovePlayerAttachment(player, "JotunFreeze");
+            RemoveConstantAura(player);
         }
 
         ApplyRaceWithDelays(player);

@@ -96,7 +96,15 @@ public class RaceStatsTests
             Bjorn.AddEitr(30f);
             Bjorn.UseEitr(10f);
             Assert.Equal(21.5f, Bjorn.GetEitr(), 3);
-        });
+
+            Become("elfodaluz");
+            Assert.Equal(1.15f, Bjorn.GetJogSpeedFactor(), 3);
+            Assert.Equal(1.15f, Bjorn.GetRunSpeedFactor(), 3);
+            Become("jotun");
+            Assert.Equal(0.8f, Bjorn.GetJogSpeedFactor(), 3);
+            Race("jotun").UseModAttributes.Value = false;
+            Assert.Equal(1f, Bjorn.GetRunSpeedFactor(), 3);
+        }, () => Race("jotun").UseModAttributes.Value = true);
     }
 
     [Fact]
@@ -285,6 +293,11 @@ public class RaceStatsTests
             Assert.Equal(998f, mob.GetHealth(), 3);
             Assert.Equal(0.65f, mob.GetJogSpeedFactor(), 3);
             Assert.Equal(0.65f, mob.GetRunSpeedFactor(), 3);
+            Player elf = Host.SpawnPlayer("Sigrid", 30305L, false);
+            World.Run("elfodaluz Sigrid");
+            Bjorn.Damage(Hit(elf, slash: 50f));
+            Assert.Equal(1.15f * 0.65f, elf.GetRunSpeedFactor(), 3); // the chill on top of the race speed
+            UnityEngine.Object.Destroy(elf.gameObject);
 
             Become("anao");
             HitData hit = Hit(mob, plain: 100f);

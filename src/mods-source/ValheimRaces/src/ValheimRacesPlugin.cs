@@ -386,6 +386,40 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
         }
     }
 
+    [HarmonyPatch(typeof(Character), "GetJogSpeedFactor")]
+    private static class RaceJogSpeedPatch
+    {
+        private static void Postfix(Character __instance, ref float __result)
+        {
+            ApplyRaceSpeed(__instance as Player, ref __result);
+        }
+    }
+
+    [HarmonyPatch(typeof(Character), "GetRunSpeedFactor")]
+    private static class RaceRunSpeedPatch
+    {
+        private static void Postfix(Character __instance, ref float __result)
+        {
+            ApplyRaceSpeed(__instance as Player, ref __result);
+        }
+    }
+
+    private static void ApplyRaceSpeed(Player player, ref float speed)
+    {
+        if (player == null)
+            return;
+
+        RaceConfig devotion;
+        if (TryGetDevotionConfig(player, out devotion))
+            speed *= devotion.SpeedMultiplier;
+
+        RaceConfig cfg;
+        if (!TryGetRaceConfig(player, out cfg) || !cfg.UseModAttributes.Value)
+            return;
+
+        speed *= cfg.SpeedMultiplier;
+    }
+
     [HarmonyPatch(typeof(Character), "Damage")]
     private static class OnHitElementalDamagePatch
     {
