@@ -5,7 +5,8 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
+// One collection: one test at a time, always in the same order (the plug-in's timers carry their phase from test to test).
+[assembly: CollectionBehavior(CollectionBehavior.CollectionPerAssembly, DisableTestParallelization = true)]
 
 public static class World
 {
