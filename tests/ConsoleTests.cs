@@ -168,9 +168,8 @@ public class ConsoleTests
         Assert.False(Has(b.transform, "OrcTuskUpper"));
 
         // A remote vanir's aura goes with the reset too.
-        var named = (Dictionary<int, GameObject>)typeof(ZNetScene).GetField("m_namedPrefabs", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(ZNetScene.instance);
         GameObject aura = EngineHost.MarkPrefab(new GameObject("GP_TheElder"));
-        named["GP_TheElder".GetStableHashCode()] = aura;
+        World.NamedPrefabs["GP_TheElder".GetStableHashCode()] = aura;
         Player other = Host.SpawnPlayer("Sigrid", 30304L, false);
         try
         {
@@ -181,7 +180,7 @@ public class ConsoleTests
             World.Seconds(0.5f);
             Assert.False(Has(other.transform, "RaceAura"));
         }
-        finally { named.Remove("GP_TheElder".GetStableHashCode()); UnityEngine.Object.DestroyImmediate(aura); UnityEngine.Object.Destroy(other.gameObject); World.Seconds(0.1f); }
+        finally { World.NamedPrefabs.Remove("GP_TheElder".GetStableHashCode()); UnityEngine.Object.DestroyImmediate(aura); UnityEngine.Object.Destroy(other.gameObject); World.Seconds(0.1f); }
     }
 
     [Fact]

@@ -52,8 +52,6 @@ public class LookTests
         return new[] { skeleton, mesh };
     }
 
-    static Dictionary<int, GameObject> NamedPrefabs => (Dictionary<int, GameObject>)typeof(ZNetScene).GetField("m_namedPrefabs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ZNetScene.instance);
-
     [Fact]
     public void Job10_the_race_look_is_put_on_changed_and_taken_off()
     {
@@ -124,7 +122,7 @@ public class LookTests
         Player p = Cheat();
         VisEquipment vis = p.GetComponent<VisEquipment>();
         GameObject aura = EngineHost.MarkPrefab(new GameObject("GP_Eikthyr"));
-        NamedPrefabs["GP_Eikthyr".GetStableHashCode()] = aura;
+        World.NamedPrefabs["GP_Eikthyr".GetStableHashCode()] = aura;
         try
         {
             World.Run("anao me");
@@ -151,7 +149,7 @@ public class LookTests
         }
         finally
         {
-            NamedPrefabs.Remove("GP_Eikthyr".GetStableHashCode());
+            World.NamedPrefabs.Remove("GP_Eikthyr".GetStableHashCode());
             Object.DestroyImmediate(aura);
             vis.SetHelmetItem("");
         }
@@ -273,7 +271,7 @@ public class LookTests
     {
         Player p = Cheat();
         GameObject aura = EngineHost.MarkPrefab(new GameObject("GP_Eikthyr"));
-        NamedPrefabs["GP_Eikthyr".GetStableHashCode()] = aura;
+        World.NamedPrefabs["GP_Eikthyr".GetStableHashCode()] = aura;
         GameObject[] added = SkinnedEars("Head", "Tail");
         World.Run("racareset me");
         Vector3 own = Skin(p);
@@ -303,7 +301,7 @@ public class LookTests
         }
         finally
         {
-            NamedPrefabs.Remove("GP_Eikthyr".GetStableHashCode());
+            World.NamedPrefabs.Remove("GP_Eikthyr".GetStableHashCode());
             foreach (GameObject go in added.Append(aura)) Object.DestroyImmediate(go);
         }
     }

@@ -36,6 +36,9 @@ public static class World
         return Console.instance.m_chatBuffer.Skip(before).ToList();
     }
 
+    // The game's prefabs by name hash, where a test puts a prefab the game would have.
+    public static Dictionary<int, GameObject> NamedPrefabs => (Dictionary<int, GameObject>)typeof(ZNetScene).GetField("m_namedPrefabs", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(ZNetScene.instance);
+
     public static void Seconds(float seconds) => EngineHost.Frames((int)System.Math.Ceiling(seconds / 0.1f), 0.1f);
 }
 
