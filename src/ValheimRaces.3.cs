@@ -162,7 +162,7 @@ public static class RaceAltarUI
         var outline = t.gameObject.GetComponent<Outline>() ?? t.gameObject.AddComponent<Outline>();
         outline.effectColor = new Color(0f, 0f, 0f, 0.9f);
         outline.effectDistance = new Vector2(1.1f, -1.1f);
-        var shadow = t.gameObject.GetComponent<Shadow>() ?? t.gameObject.AddComponent<Shadow>();
+        var shadow = t.gameObject.GetComponents<Shadow>().FirstOrDefault(c => c.GetType() == typeof(Shadow)) ?? t.gameObject.AddComponent<Shadow>();
         shadow.effectColor = new Color(0f, 0f, 0f, 0.5f);
         shadow.effectDistance = new Vector2(1.3f, -1.3f);
     }
@@ -336,7 +336,11 @@ public static class RaceAltarUI
             string godName = ValheimRacesPlugin.Instance != null
                 ? ValheimRacesPlugin.Instance.GetRaceName(god)
                 : god;
-            var headerText = bannerGo.AddComponent<Text>();
+            // Text num filho: um GameObject só aceita um Graphic, e o Banner já tem o Image.
+            var headerGo = new GameObject("Header", typeof(RectTransform));
+            headerGo.transform.SetParent(bannerGo.transform, false);
+            headerGo.GetComponent<RectTransform>().sizeDelta = bannerRt.sizeDelta;
+            var headerText = headerGo.AddComponent<Text>();
             headerText.text = godName.ToUpperInvariant();
             headerText.font = Resources.GetBuiltinResource<Font>("Arial.ttf");
             headerText.fontSize = 26;

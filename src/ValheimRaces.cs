@@ -94,7 +94,8 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
             ragRoot.localScale = raceScale;
 
             var visual = ragRoot.Find("Visual") ?? ragRoot.Find("_Visual") ?? ragRoot.Find("visual");
-            if (visual != null) visual.localScale = raceScale;
+            // A escala da raça já vem do ragRoot; o Visual fica em 1 pra não aplicar a escala duas vezes.
+            if (visual != null) visual.localScale = Vector3.one;
 
             var head = Instance.FindHead(ragRoot);
             if (head == null) return;
@@ -409,6 +410,8 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
             {
                 if (player == null) continue;
                 ApplyRace(player);
+                // Vida, curas e segundo fôlego ficam com o dono do player (o client dele), senão curam em dobro.
+                if (!player.IsOwner()) continue;
                 RegenerateBonusVitals(player, 0.6f);
                 TickStillHealAura(player, 0.6f);
                 TickDevotionStillHealAura(player, 0.6f);

@@ -97,28 +97,33 @@ public class ConsoleTests
     }
 
     [Fact]
-    public void Headless_loop_gives_connected_players_stats_and_abilities_without_visuals()
+    public void Headless_loop_gives_connected_players_stats_without_visuals_and_leaves_healing_to_their_owner()
     {
         Dev();
         EngineHost.Headless = true;
         Player orc = Host.SpawnPlayer("Ulf", 30301L, false), human = Host.SpawnPlayer("Sigrid", 30302L, false);
+        ZNetView.m_initZDO = ZDOMan.instance.CreateNewZDO("Player".GetStableHashCode(), 4243L);
+        Player remote = Host.SpawnPlayer("Ingrid", 30306L, false);
         try
         {
             Zdo(orc).Set("ValheimRace", "orc");
             Zdo(human).Set("ValheimRace", "humano");
+            Zdo(remote).Set("ValheimRace", "humano");
             World.Seconds(0.2f);
-            human.m_health = 4f;
+            human.m_health = remote.m_health = 4f;
             World.Seconds(1f);
             Assert.Equal(40f, orc.GetMaxHealth());
             Assert.Equal(1.1f, orc.transform.localScale.x, 3);
             Assert.False(Has(orc.transform, "OrcEars"));
             Assert.Equal(25f, human.GetHealth());
+            Assert.Equal(4f, remote.GetHealth());
         }
         finally
         {
             EngineHost.Headless = null;
             UnityEngine.Object.Destroy(orc.gameObject);
             UnityEngine.Object.Destroy(human.gameObject);
+            UnityEngine.Object.Destroy(remote.gameObject);
             World.Seconds(0.1f);
         }
     }

@@ -228,6 +228,7 @@ public class LookTests
         Player p = Cheat();
         GameObject ragdoll = EngineHost.MarkPrefab(new GameObject("player_ragdoll", typeof(ZNetView), typeof(Ragdoll), typeof(VisEquipment)));
         new GameObject("Head").transform.SetParent(ragdoll.transform, false);
+        new GameObject("Visual").transform.SetParent(ragdoll.transform, false);
         Player a = Host.SpawnPlayer("Brynja", 40402L, false);
         a.m_deathEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = ragdoll } };
         GameObject doll = new GameObject("Doll", typeof(VisEquipment));
@@ -244,6 +245,7 @@ public class LookTests
             spawned.Add(dead.gameObject);
             Assert.Equal("orc", dead.GetComponent<ZNetView>().GetZDO().GetString("ValheimRagdollRace"));
             Near(new Vector3(1.1f, 1.1f, 1.1f), dead.transform.localScale);
+            Near(Vector3.one, dead.transform.Find("Visual").localScale);
             Assert.Equal("HighElfEyes,OrcEars,OrcTuskUpper", Look(dead));
 
             ZDO zdo = ZDOMan.instance.CreateNewZDO("player_ragdoll".GetStableHashCode());

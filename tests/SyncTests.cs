@@ -308,6 +308,9 @@ public class SyncTests
             World.Run("anao me");
             World.Seconds(1f);
             Assert.Equal(new[] { 0, 0, 0, 0, 0, 0 }, Attributes());
+            World.Run("orc me");
+            World.Seconds(1f);
+            Assert.Equal(new[] { 6, 0, 0, 7, 2, 1 }, Attributes());
         }
         finally { use.Value = true; }
 

@@ -470,7 +470,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
 
         var list = new List<ZDO>();
         int itemIndex = 0;
-        while (ZDOMan.instance.GetAllZDOsWithPrefabIterative("Player", list, ref itemIndex))
+        while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative("Player", list, ref itemIndex))
         {
             // Keep iterating until fully consumed by the enumerator.
         }
@@ -649,7 +649,10 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
 
         string appliedKey = "ValheimRaces_n" + playerName + "_MmoBonusGranted";
         string previouslyApplied = PlayerPrefs.GetString(appliedKey, "");
-        if (previouslyApplied == race) return;
+        // Raça sem bônus concedido fica guardada com esse sufixo: não é chave de
+        // RaceMmoAttributeBonus, então a próxima troca não desfaz nada.
+        string notGrantedMark = race + ":sem-bonus";
+        if (previouslyApplied == race || previouslyApplied == notGrantedMark) return;
 
         object mmo = GetMmoInstance();
         if (mmo == null) return;
@@ -682,7 +685,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
             }
         }
 
-        PlayerPrefs.SetString(appliedKey, race);
+        PlayerPrefs.SetString(appliedKey, wantsMmoBonus ? race : notGrantedMark);
         PlayerPrefs.Save();
 
         Instance.Logger.LogInfo("[ValheimRaces] Bônus de atributo do EpicMMOSystem " +

@@ -205,6 +205,8 @@ namespace UnityEngine
                 comps[0] = transform = n; old.MarkDead();
                 return n;
             }
+            // As Unity: one Graphic (Image, Text...) a GameObject; adding a second answers null.
+            if (typeof(UI.Graphic).IsAssignableFrom(componentType) && comps.Exists(x => x is UI.Graphic)) return null;
             var c = (Component)Activator.CreateInstance(componentType, true);
             c.gameObject = this; comps.Add(c);
             if (activeInHierarchy)

@@ -48,6 +48,7 @@ public class Character : MonoBehaviour
     public bool IsPlayer() => this is Player;
     public bool IsDead() => m_dead;
     public SEMan GetSEMan() => m_seman;
+    public bool IsOwner() => m_nview != null && m_nview.IsOwner();
     public ZDOID GetZDOID() => m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().m_uid : ZDOID.None;
     public bool IsCrouching() => m_crouching;
     public bool IsOnGround() => m_onGround;

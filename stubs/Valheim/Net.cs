@@ -102,13 +102,13 @@ public class ZDOMan
         return zdo;
     }
 
-    // Fills zdos in one pass; returns whether more passes are needed (never, here).
+    // Adds one more matching ZDO a call, as a walk over the world would; true once all are handed over.
     public bool GetAllZDOsWithPrefabIterative(string prefab, List<ZDO> zdos, ref int index)
     {
-        if (index++ > 0) return false;
         int hash = prefab.GetStableHashCode();
-        zdos.AddRange(m_objectsByID.Values.Where(z => z.m_prefab == hash));
-        return false;
+        List<ZDO> all = m_objectsByID.Values.Where(z => z.m_prefab == hash).ToList();
+        if (index < all.Count) zdos.Add(all[index++]);
+        return index >= all.Count;
     }
 }
 
@@ -126,6 +126,8 @@ public class ZNetView : MonoBehaviour
         m_initZDO = null;
     }
     public ZDO GetZDO() => m_zdo;
+    // The peer that created the object's ZDO owns it.
+    public bool IsOwner() => m_zdo != null && m_zdo.m_uid.UserID == ZDOMan.GetSessionID();
     public string GetPrefabName() { string n = gameObject.name; int i = n.IndexOf('('); return (i < 0 ? n : n.Substring(0, i)).Trim(); }
 }
 

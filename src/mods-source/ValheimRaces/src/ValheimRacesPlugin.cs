@@ -517,7 +517,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
                     }
 
                     RaceConfig attackerLowHealthCfg;
-                    if (attacker != null && attacker != __instance && TryGetRaceConfig(attacker, out attackerLowHealthCfg) && attackerLowHealthCfg.UseRacialAbility.Value && attackerLowHealthCfg.LowHealthThreshold > 0f && attackerLowHealthCfg.LowHealthDamageBonus != 1f)
+                    if (attacker != null && attacker != __instance && TryGetRaceConfig(attacker, out attackerLowHealthCfg) && attackerLowHealthCfg.UseRacialAbility.Value && RacialAbilitiesEnabled.Value && attackerLowHealthCfg.LowHealthThreshold > 0f && attackerLowHealthCfg.LowHealthDamageBonus != 1f)
                     {
                         float attackerMaxHealth = attacker.GetMaxHealth();
                         if (attackerMaxHealth > 0f && attacker.GetHealth() / attackerMaxHealth <= attackerLowHealthCfg.LowHealthThreshold)
@@ -563,7 +563,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
                 if (killed)
                 {
                     RaceConfig attackerDevotionKill;
-                    if (TryGetDevotionConfig(attacker, out attackerDevotionKill) &&
+                    if (RacialAbilitiesEnabled.Value && TryGetDevotionConfig(attacker, out attackerDevotionKill) &&
                         attackerDevotionKill.OnKillHealAmount > 0f &&
                         (!attackerDevotionKill.OnKillHealNightOnly || IsNightSafe()))
                         attacker.Heal(attackerDevotionKill.OnKillHealAmount, false);
@@ -571,14 +571,14 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
                     RaceConfig attackerCfg;
                     if (TryGetRaceConfig(attacker, out attackerCfg))
                     {
-                        if (attackerCfg.UseRacialAbility.Value && attackerCfg.OnKillHealAmount > 0f && (!attackerCfg.OnKillHealNightOnly || IsNightSafe()))
+                        if (attackerCfg.UseRacialAbility.Value && RacialAbilitiesEnabled.Value && attackerCfg.OnKillHealAmount > 0f && (!attackerCfg.OnKillHealNightOnly || IsNightSafe()))
                             attacker.Heal(attackerCfg.OnKillHealAmount, false);
                     }
                 }
 
                 RaceConfig attackerCfgLs;
                 if (!TryGetRaceConfig(attacker, out attackerCfgLs) ||
-                    !attackerCfgLs.UseRacialAbility.Value ||
+                    !attackerCfgLs.UseRacialAbility.Value || !RacialAbilitiesEnabled.Value ||
                     attackerCfgLs.LifestealPercent <= 0f)
                     return;
 
