@@ -1,780 +1,562 @@
 using BepInEx;
 using BepInEx.Configuration;
-using BepInEx.Logging;
+using HarmonyLib;
+using ServerSync;
 using System;
 using System.Collections.Generic;
+using System.Collections;
 using System.Reflection;
 using System.Linq;
-using System.IO;
 using UnityEngine;
-using HarmonyLib;
+using UnityEngine.UI;
+using UnityEngine.SceneManagement;
 
-public partial class ValheimRacesPlugin : BaseUnityPlugin
-{
-    private static Vector3 BlendRaceHueWithBrightness(Vector3 raceColorVec, Vector3 brightnessSourceVec, float minBrightness = 0.55f, float maxBrightness = 1.0f)
+    [BepInPlugin(ModGUID, ModName, "2.9.6")]
+    public partial class ValheimRacesPlugin : BaseUnityPlugin
     {
-        Color raceColor = new Color(Mathf.Clamp01(raceColorVec.x), Mathf.Clamp01(raceColorVec.y), Mathf.Clamp01(raceColorVec.z));
-        Color brightnessSource = new Color(Mathf.Clamp01(brightnessSourceVec.x), Mathf.Clamp01(brightnessSourceVec.y), Mathf.Clamp01(brightnessSourceVec.z));
-        float h, s;
-        Color.RGBToHSV(raceColor, out h, out s, out _);
-        Color.RGBToHSV(brightnessSource, out _, out _, out var v);
-        v = Mathf.Clamp(v, minBrightness, maxBrightness);
-        Color result = Color.HSVToRGB(h, s, v);
+        private bool _isReloadingConfig = false;
+        private const string ModGUID = "valheim.races";
+        private const string ModName = "Valheim Races";
+        private const string ModVersion = "2.9.1";
 
-        return new Vector3(result.r, result.g, result.b);
-    }
-    private static Vector3 ParseVector(string value, Vector3 fallback)
-    {
-        try
+        // ---- Bônus de +10% de XP pra Humano ----------------------------------
+        const float HumanXpMultiplier = 1.1f;
+        static bool _mmoChecked = false;   // já tentou resolver os reflections?
+        static bool _mmoAvailable = false;
+        static Type _mmoLevelSystemType = null;
+        static Type _mmoParameterType = null;
+        static MethodInfo _mmoGetInstance = null;
+        static MethodInfo _mmoGetParameter = null;
+        static MethodInfo _mmoSetParameter = null;
+        static bool _mmoXpPatched = false;
+        const string MmoKeyPrefix = "EpicMMOSystem_LevelSystem_";
+
+        static bool _mmoAddHpChecked = false;
+
+        const string MmoBrandColor = "#8fd3f4";
+        const string MmoPositiveColor = "#7fe08a";
+        const string MmoNegativeColor = "#e07a6a";
+        const string MmoNeutralColor = "#d8d0c0";
+        const string MmoDividerColor = "#6b5a3f";
+
+        static Player _cachedPreviewPlayerInstance = null;
+        static Vector3? _originalPreviewSkin;
+        static Vector3? _originalPreviewHair;
+        static string _sessionSelectedPreviewRace = null;
+        static bool _previewSkinForced = false;
+        static bool _previewHairForced = false;
+        static string _lastFullyAppliedRace = null;
+        static bool _lastAppliedIsFemale = false;
+        static string _typedNamePreview = null;
+        public static bool UserJustClickedRacePending = false;
+        static bool _previewShareRetryQueued = false;
+
+        private const string MenuSitterPrefix = "ValheimMenu_Sitter_";
+
+        // ---- ZDO keys ----
+        const string ZdoRaceKey = "ValheimRace";
+        const string ZdoEvoProgressKey = "ValheimEvoProgress";
+        const string ZdoRagdollRaceKey = "ValheimRagdollRace";
+        const string ZdoRaceVersionKey = "ValheimRaceVer";
+        const int CurrentRaceDataVersion = 1;
+        const string ZdoLockedKey = "ValheimRaceLocked";
+        const string ZdoEarColorKey = "ValheimRaceEarColor";
+
+        const string RaceElf = "elfodaluz";
+        const string RaceDarkElf = "elfodanoite";
+        const string RaceDwarf = "anao";
+        const string RaceHuman = "humano";
+        const string RaceJotun = "jotun";
+        const string RaceEfrit = "efrit";
+        const string RaceOrc = "orc";
+        const string RaceValhallaKnight = "cavaleirovalhalla";
+        const string RaceAesir = "aesir";
+        const string RaceVanir = "vanir";
+        const string ZdoSkinColorKey = "ValheimRaceSkinColor";
+
+        // ---- Devoção ----
+        const string ZdoDevotionKey = "ValheimRaceDevotion";
+
+        static ConfigSync ModConfigSync = null;
+        const string RpcSetRace = "ValheimRaces_SetRace";
+        const string RpcVersionCheck = "ValheimRaces_VersionCheck";
+        const string RpcAdminSetRaceRequest = "ValheimRaces_AdminSetRaceRequest";
+
+        const int FindHeadMaxDepth = 12;
+        const float RaceApplyMaxDistance = 60f;
+
+        public static ValheimRacesPlugin Instance;
+
+        static GameObject ElfEarsMalePrefab;
+        static GameObject ElfEarsFemalePrefab;
+        static GameObject OrcEarsMalePrefab;
+        static GameObject OrcEarsFemalePrefab;
+        static GameObject OrcTuskPrefab;
+        static GameObject HighElfEyesPrefab;
+        static GameObject HornMalePrefab;
+        static GameObject HornFemalePrefab;
+
+        static bool _envNightWarningLogged = false;
+        const float BonusRegenSeconds = 30f;
+        public static ConfigEntry<string> AesirAuraPrefab, VanirAuraPrefab;
+        static float _lastChilledPurgeTime = 0f;
+
+        public static ConfigEntry<float> EyeGlowPeak;
+
+        public static ConfigEntry<bool> EmoteOnTransform;
+        public static ConfigEntry<bool> VfxOnTransform;
+        public static ConfigEntry<bool> FillVitalsOnTransform;
+        public static ConfigEntry<bool> RacialAbilitiesEnabled;
+
+        static ConfigFile MainConfigFile;
+
+        // ---- Altar das Raças ----
+        static GameObject AltarPrefab;
+        public static ConfigEntry<string> AltarRaces;
+        public static ConfigEntry<string> AltarRecipe;
+        public static ConfigEntry<string> AltarSwitchCostItem;
+        public static ConfigEntry<int> AltarSwitchCostAmount;
+        public static ConfigEntry<bool> DevotionEnabled;
+        public static ConfigEntry<string> DevotionCostItem;
+        public static ConfigEntry<int> DevotionCostAmount;
+        public static ConfigEntry<float> DevotionScaleBonus;
+
+        static EffectList _championEffects;
+        static bool _championEffectsSearched;
+
+        static AudioClip _uiClickClip;
+        static bool _uiClickClipResolved;
+        static AudioSource _uiClickSource;
+        static GameObject _vanillaClickPrefab;
+        static float _nextVanillaClickSearch;
+        static float _nextUiClickAllowed;
+
+        static Sprite _placeholderIcon;
+        static bool _placeholderIconResolved;
+        const string RaceIconResourceName = "race_icon.rgba";
+        const int RaceIconSize = 128;
+
+        const string ColorAccent = "#E8A33D";
+        const string ColorAbilityBuff = "#8CFF8C";
+        const string ColorAbilityDebuff = "#FF8C8C";
+
+        // ---- Textos configuráveis ----
+        static ConfigFile TextConfigFile;
+        public static ConfigEntry<string> Text_AltarNome;
+        public static ConfigEntry<string> Text_AltarDescricao;
+        public static ConfigEntry<string> Text_AltarHoverEscolher;
+        public static ConfigEntry<string> Text_AltarHoverTrocar;
+        public static ConfigEntry<string> Text_UiEscolhaTitulo;
+        public static ConfigEntry<string> Text_UiFechar;
+        public static ConfigEntry<string> Text_UiTrocarBotao;
+        public static ConfigEntry<string> Text_UiJaEscolheuTitulo;
+        public static ConfigEntry<string> Text_UiMoedaInsuficiente;
+        public static ConfigEntry<string> Text_UiNenhumaRacaDisponivel;
+        public static ConfigEntry<string> Text_UiConfirmar;
+        public static ConfigEntry<string> Text_UiCancelar;
+        public static ConfigEntry<string> Text_UiVoltar;
+        public static ConfigEntry<string> Text_UiConfirmarRaca;
+        public static ConfigEntry<string> Text_UiConfirmarDeus;
+        public static ConfigEntry<string> Text_ChampionBotao;
+        public static ConfigEntry<string> Text_ChampionTitulo;
+        public static ConfigEntry<string> Text_ChampionDescricao;
+        public static ConfigEntry<string> Text_ChampionEscolherAesir;
+        public static ConfigEntry<string> Text_ChampionEscolherVanir;
+        public static ConfigEntry<string> Text_ChampionCustoInsuficiente;
+        public static ConfigEntry<string> Text_ChampionSucesso;
+        public static ConfigEntry<string> Text_ChampionNomeStatus;
+        public static ConfigEntry<string> Text_ChampionSecaoStatus;
+        public static ConfigEntry<string> Text_SemPermissao;
+        public static ConfigEntry<string> Text_UsoRaca;
+        public static ConfigEntry<string> Text_RacaDesativadaAdmin;
+        public static ConfigEntry<string> Text_PlayerNaoEncontrado;
+        public static ConfigEntry<string> Text_PlayerNaoCarregado;
+        public static ConfigEntry<string> Text_AgoraERaca;
+        public static ConfigEntry<string> Text_RacaRemovida;
+        public static ConfigEntry<string> Text_UsoOfflineReset;
+        public static ConfigEntry<string> Text_IdInvalido;
+        public static ConfigEntry<string> Text_OfflineResetado;
+        public static ConfigEntry<string> Text_OfflineNaoEncontrado;
+        public static ConfigEntry<string> Text_EssaRacaDesativada;
+        public static ConfigEntry<string> Text_AgoraEuSou;
+        public static ConfigEntry<string> Text_ConfigRecarregado;
+        public static ConfigEntry<string> Text_CodigosSecretosAtivos;
+        public static ConfigEntry<string> Text_VersaoDiferente;
+        public static ConfigEntry<string> Text_DebugObjectDBNaoCarregou;
+        public static ConfigEntry<string> Text_DebugItensComFireStaff;
+        public static ConfigEntry<string> Text_DebugTotalItens;
+        public static ConfigEntry<string> Text_DebugNenhumEncontrado;
+        public static ConfigEntry<string> Text_DebugPlayerNaoCarregadoSimples;
+        public static ConfigEntry<string> Text_DebugNenhumaFerramenta;
+        public static ConfigEntry<string> Text_DebugFerramenta;
+        public static ConfigEntry<string> Text_DebugPieceTableReal;
+        public static ConfigEntry<string> Text_DebugTotalPecas;
+        public static ConfigEntry<string> Text_DebugEstacaoPerto;
+        public static ConfigEntry<string> Text_DebugNenhumaEstacao;
+        public static ConfigEntry<string> Text_DebugErro;
+        public static ConfigEntry<string> Text_VoceEvoluiu;
+        public static ConfigEntry<string> Text_StatNomeRaca;
+        public static ConfigEntry<string> Text_StatVidaMaxima;
+        public static ConfigEntry<string> Text_StatStaminaMaxima;
+        public static ConfigEntry<string> Text_StatEitrMaximo;
+        public static ConfigEntry<string> Text_StatCapacidadeCarga;
+        public static ConfigEntry<string> Text_StatRegenVida;
+        public static ConfigEntry<string> Text_StatRegenStamina;
+        public static ConfigEntry<string> Text_StatRegenEitr;
+        public static ConfigEntry<string> Text_StatDanoCausado;
+        public static ConfigEntry<string> Text_StatDanoComSkill;
+        public static ConfigEntry<string> Text_StatDanoTipo;
+        public static ConfigEntry<string> Text_StatDanoAtaqueFurtivo;
+        public static ConfigEntry<string> Text_StatForcaEmpurrao;
+        public static ConfigEntry<string> Text_StatDanoRecebido;
+        public static ConfigEntry<string> Text_StatVelocidade;
+        public static ConfigEntry<string> Text_StatFurtividade;
+        public static ConfigEntry<string> Text_StatRouboVida;
+        public static ConfigEntry<string> Text_StatGanhoXP;
+        public static ConfigEntry<string> Text_StatRegenVelocidadeNoite;
+        public static ConfigEntry<string> Text_StatSoANoite;
+        public static ConfigEntry<string> Text_StatVidaNoiteDia;
+        public static ConfigEntry<string> Text_StatVidaBioma;
+        public static ConfigEntry<string> Text_StatFrioAmbiente;
+        public static ConfigEntry<string> Text_StatNaoCongela;
+        public static ConfigEntry<string> Text_StatModificadorDano;
+        public static ConfigEntry<string> Text_StatSemBonus;
+        public static ConfigEntry<string> Text_NivelImune;
+        public static ConfigEntry<string> Text_NivelMuitoResistente;
+        public static ConfigEntry<string> Text_NivelResistente;
+        public static ConfigEntry<string> Text_NivelLevementeResistente;
+        public static ConfigEntry<string> Text_NivelLevementeFraco;
+        public static ConfigEntry<string> Text_NivelFraco;
+        public static ConfigEntry<string> Text_NivelMuitoFraco;
+        public static ConfigEntry<string> Text_NivelIgnora;
+        public static ConfigEntry<string> Text_DanoBlunt;
+        public static ConfigEntry<string> Text_DanoSlash;
+        public static ConfigEntry<string> Text_DanoPierce;
+        public static ConfigEntry<string> Text_DanoChop;
+        public static ConfigEntry<string> Text_DanoPickaxe;
+        public static ConfigEntry<string> Text_DanoFire;
+        public static ConfigEntry<string> Text_DanoFrost;
+        public static ConfigEntry<string> Text_DanoLightning;
+        public static ConfigEntry<string> Text_DanoPoison;
+        public static ConfigEntry<string> Text_DanoSpirit;
+        public static ConfigEntry<string> Text_BiomaMeadows;
+        public static ConfigEntry<string> Text_BiomaBlackForest;
+        public static ConfigEntry<string> Text_BiomaSwamp;
+        public static ConfigEntry<string> Text_BiomaMountain;
+        public static ConfigEntry<string> Text_BiomaPlains;
+        public static ConfigEntry<string> Text_BiomaMistlands;
+        public static ConfigEntry<string> Text_BiomaAshLands;
+        public static ConfigEntry<string> Text_BiomaDeepNorth;
+        public static ConfigEntry<string> Text_BiomaOcean;
+        public static ConfigEntry<string> Text_HabFuriaSangue;
+        public static ConfigEntry<string> Text_HabFuriaSangueDesc;
+        public static ConfigEntry<string> Text_HabAuraCura;
+        public static ConfigEntry<string> Text_HabAuraCuraDesc;
+        public static ConfigEntry<string> Text_HabAuraCuraSoDeDia;
+        public static ConfigEntry<string> Text_HabPosturaFerro;
+        public static ConfigEntry<string> Text_HabPosturaFerroDesc;
+        public static ConfigEntry<string> Text_HabGolpeOportunidade;
+        public static ConfigEntry<string> Text_HabGolpeOportunidadeDesc;
+        public static ConfigEntry<string> Text_HabSegundoFolego;
+        public static ConfigEntry<string> Text_HabSegundoFolegoDesc;
+        public static ConfigEntry<string> Text_HabSedeSangue;
+        public static ConfigEntry<string> Text_HabSedeSangueDesc;
+        public static ConfigEntry<string> Text_HabSedeSangueSoDeNoite;
+        public static ConfigEntry<string> Text_HabMantoSombras;
+        public static ConfigEntry<string> Text_HabMantoSombrasDesc;
+        public static ConfigEntry<string> Text_HabMantoSombrasSoDeNoite;
+        public static ConfigEntry<string> Text_HabTremor;
+        public static ConfigEntry<string> Text_HabTremorDesc;
+        public static ConfigEntry<string> Text_HabAuraChamas;
+        public static ConfigEntry<string> Text_HabAuraChamasDesc;
+        public static ConfigEntry<string> Text_HabSoproGlacial;
+        public static ConfigEntry<string> Text_HabSoproGlacialDesc;
+        public static ConfigEntry<string> Text_HabToqueFlamejante;
+        public static ConfigEntry<string> Text_HabToqueFlamejanteDesc;
+        public static ConfigEntry<string> Text_HabToqueGelado;
+        public static ConfigEntry<string> Text_HabToqueGeladoDesc;
+        public static ConfigEntry<string> Text_HabToqueEspiritual;
+        public static ConfigEntry<string> Text_HabToqueEspiritualDesc;
+
+        /// <summary>
+        /// Prepara o prefab "altar_racas" como peça construível: garante os componentes
+        /// necessários, um Collider e os dados da peça (nome, descrição, ícone, categoria).
+        /// </summary>
+        void RegisterAltarPiece()
         {
-            if (string.IsNullOrWhiteSpace(value)) return fallback;
-            string[] parts = value.Split(',');
-
-            if (parts.Length != 3) return fallback;
-
-            return new Vector3(
-                float.Parse(parts[0].Trim(), System.Globalization.CultureInfo.InvariantCulture),
-                float.Parse(parts[1].Trim(), System.Globalization.CultureInfo.InvariantCulture),
-                float.Parse(parts[2].Trim(), System.Globalization.CultureInfo.InvariantCulture)
-            );
-        }
-        catch
-        {
-            return fallback;
-        }
-    }
-
-    private static Vector3 ParseColorConfig(string value, Vector3 fallback)
-    {
-        try
-        {
-            if (string.IsNullOrWhiteSpace(value)) return fallback;
-            value = value.Trim();
-
-            if (value == "-1" || value.Equals("none", StringComparison.OrdinalIgnoreCase) || value.Equals("nao", StringComparison.OrdinalIgnoreCase) || value.Equals("não", StringComparison.OrdinalIgnoreCase) || value == "-1,-1,-1") return InvalidColor;
-
-            if (value.StartsWith("#"))
+            if (AltarPrefab == null)
             {
-                if (ColorUtility.TryParseHtmlString(value, out Color c)) return new Vector3(c.r, c.g, c.b);
-                return fallback;
+                Logger.LogWarning("[ValheimRaces] Prefab 'altar_racas' não encontrado — peça do Altar das Raças não registrada.");
+                return;
             }
 
-            return ParseVector(value, fallback);
-        }
-        catch
-        {
-            return fallback;
-        }
-    }
+            // ZNetView + WearNTear + RaceAltar (sem isso o prefab não funciona como peça).
+            if (AltarPrefab.GetComponent<ZNetView>() == null) AltarPrefab.AddComponent<ZNetView>();
+            if (AltarPrefab.GetComponent<WearNTear>() == null) AltarPrefab.AddComponent<WearNTear>();
+            if (AltarPrefab.GetComponent<RaceAltar>() == null) AltarPrefab.AddComponent<RaceAltar>();
 
-    private static string GetRaceFromSecretCode(string text)
-    {
-        if (string.IsNullOrWhiteSpace(text)) return null;
-
-        foreach (var kv in Races)
-        {
-            RaceConfig cfg = kv.Value;
-
-            if (cfg == null || cfg.SecretCode == null || !cfg.Enabled.Value) continue;
-
-            if (text.Equals(cfg.SecretCode, StringComparison.Ordinal)) return kv.Key;
-        }
-
-        return null;
-    }
-
-    public string GetRaceName(string race)
-    {
-        ConfigEntry<string> entry;
-
-        if (RaceNameTexts.TryGetValue(race, out entry) && entry != null)
-            return entry.Value;
-
-        RaceConfig cfg;
-        return Races.TryGetValue(race, out cfg) ? cfg.DisplayName : race;
-    }
-
-    private static float GetEvolutionProgress(Player p)
-    {
-        if (p == null) return 0f;
-        try
-        {
-            ZNetView zv = GetCachedZNetView(p); // 🆕 CACHE
-            if (zv == null || zv.GetZDO() == null) return 0f;
-            return zv.GetZDO().GetFloat(ZdoEvoProgressKey, 0f);
-        }
-        catch { return 0f; }
-    }
-
-    private static void SetEvolutionProgress(Player p, float value)
-    {
-        if (p == null) return;
-        try
-        {
-            ZNetView zv = GetCachedZNetView(p); // 🆕 CACHE
-            if (zv == null || zv.GetZDO() == null) return;
-            zv.GetZDO().Set(ZdoEvoProgressKey, value);
-        }
-        catch { }
-    }
-
-    private static void AddEvolutionProgress(Player p, string race, float amount)
-    {
-        if (p == null || p != Player.m_localPlayer) return;
-        if (amount == 0f || string.IsNullOrWhiteSpace(race)) return;
-        if (!RacialAbilitiesEnabled.Value) return;
-
-        if (!Races.TryGetValue(race, out RaceConfig cfg)) return;
-        if (string.IsNullOrWhiteSpace(cfg.EvolvesTo) || cfg.EvolutionThreshold <= 0f) return;
-
-        float progress = GetEvolutionProgress(p) + amount;
-        SetEvolutionProgress(p, progress);
-
-        if (progress < cfg.EvolutionThreshold) return;
-
-        string newRace = cfg.EvolvesTo;
-        if (!IsRaceEnabled(newRace)) return;
-
-        SetEvolutionProgress(p, 0f);
-        p.Message(MessageHud.MessageType.Center, Text_VoceEvoluiu.Value, 0, null);
-        TransformLocalPlayerFromMarketplace(newRace);
-    }
-
-    private static void SetVanillaBodyRenderersVisible(Transform root, bool visible)
-    {
-        if (root == null) return;
-
-        foreach (SkinnedMeshRenderer smr in root.GetComponentsInChildren<SkinnedMeshRenderer>(true))
-        {
-            if (smr == null || smr.transform.parent == null) { 
-                continue;
-            }
-            if (smr.transform.root != root) { 
-                continue;
-            }
-            if (IsDescendantOfOwnAccessory(smr.transform, root)) { 
-                continue;
-            }
-
-            string n = smr.gameObject.name.ToLowerInvariant();
-            if (n == "body" || n.Contains("hair") || n.Contains("beard"))
-                smr.enabled = visible;
-        }
-    }
-
-    private static bool IsDescendantOfOwnAccessory(Transform t, Transform root)
-    {
-        for (Transform cur = t; cur != null && cur != root; cur = cur.parent)
-        {
-            string n = cur.name.ToLowerInvariant();
-            if (n == "ears" || n == "orcears" || n == "horn" || n == "orctusk" ||
-                n.Contains("higheleyes") ||
-                n.Contains("valhallaknightbody")) return true;
-        }
-        return false;
-    }
-
-    private Vector3 GetCurrentHairVector(Player p)
-    {
-        if (p == null) return Vector3.one;
-        VisEquipment ve = p.GetComponent<VisEquipment>();
-        if (ve == null) return Vector3.one;
-
-        try
-        {
-            FieldInfo f = typeof(VisEquipment).GetField("m_hairColor", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            if (f != null)
+            // Fallback de Collider: se o prefab veio sem Collider,
+            // cria um BoxCollider em cima da própria malha pra a peça ser colocável/interact.
+            if (AltarPrefab.GetComponentInChildren<Collider>() == null)
             {
-                object v = f.GetValue(ve);
-                if (v is Vector3) return (Vector3)v;
-            }
-        }
-        catch { }
-
-        return Vector3.one;
-    }
-
-    private static void ForceSetZdoRace(Player player, string race)
-    {
-        if (player == null) return;
-
-        try
-        {
-            ZNetView zv = GetCachedZNetView(player); // 🆕 CACHE
-            if (zv == null || zv.GetZDO() == null) return;
-            zv.GetZDO().Set(ZdoRaceKey, race ?? "");
-            zv.GetZDO().Set(ZdoRaceVersionKey, 1);
-        }
-        catch { }
-    }
-
-    private static void ForceSetRaceVisualZdo(Player player, string race)
-    {
-        if (player == null || string.IsNullOrWhiteSpace(race)) return;
-        ForceSetZdoVector(player, ZdoEarColorKey, GetCalculatedRaceEarColor(player, race));
-        if (RaceUsesForcedSkin(race)) ForceSetZdoVector(player, ZdoSkinColorKey, GetRaceSkinColor(race));
-    }
-
-    private static void ForceSetZdoVector(Player player, string key, Vector3 value)
-    {
-        if (player == null || string.IsNullOrWhiteSpace(key)) return;
-
-        try
-        {
-            ZNetView zv = GetCachedZNetView(player); // 🆕 CACHE
-            if (zv == null || zv.GetZDO() == null) return;
-            zv.GetZDO().Set(key + "_x", value.x);
-            zv.GetZDO().Set(key + "_y", value.y);
-            zv.GetZDO().Set(key + "_z", value.z);
-        }
-        catch { }
-    }
-
-    private static string GetZdoRace(Player player)
-    {
-        if (player == null) return "";
-
-        try
-        {
-            ZNetView zv = GetCachedZNetView(player); // 🆕 CACHE
-            if (zv == null || zv.GetZDO() == null) return "";
-            ZDO zdo = zv.GetZDO();
-            string r = zdo.GetString(ZdoRaceKey, "");
-            if (string.IsNullOrWhiteSpace(r)) return "";
-
-            int version = zdo.GetInt(ZdoRaceVersionKey, 0);
-            if (version != 1)
-            {
-                zdo.Set(ZdoRaceVersionKey, 1);
-            }
-
-            return r;
-        }
-        catch { return ""; }
-    }
-
-    private static void SetZdoLocked(Player player, bool locked)
-    {
-        if (player == null) return;
-
-        try
-        {
-            ZNetView zv = GetCachedZNetView(player); // 🆕 CACHE
-            if (zv == null || zv.GetZDO() == null) return;
-            zv.GetZDO().Set(ZdoLockedKey, locked);
-        }
-        catch { }
-    }
-
-    private static bool GetZdoLocked(Player player)
-    {
-        if (player == null) return false;
-
-        try
-        {
-            ZNetView zv = GetCachedZNetView(player); // 🆕 CACHE
-            if (zv == null || zv.GetZDO() == null) return false;
-            return zv.GetZDO().GetBool(ZdoLockedKey, false);
-        }
-        catch { return false; }
-    }
-
-    private static Vector3 GetZdoVector(Player player, string key, Vector3 fallback)
-    {
-        if (player == null || string.IsNullOrWhiteSpace(key)) return fallback;
-
-        try
-        {
-            ZNetView zv = GetCachedZNetView(player); // 🆕 CACHE
-            if (zv == null || zv.GetZDO() == null) return fallback;
-            float x = zv.GetZDO().GetFloat(key + "_x", fallback.x);
-            float y = zv.GetZDO().GetFloat(key + "_y", fallback.y);
-            float z = zv.GetZDO().GetFloat(key + "_z", fallback.z);
-            return new Vector3(x, y, z);
-        }
-        catch { return fallback; }
-    }
-    private void ReconcileNetworkRacesWithZdo()
-    {
-        foreach (Player p in Player.GetAllPlayers())
-        {
-            if (p == null) continue;
-
-            long id = GetPlayerIdLong(p);
-            if (id == 0L) continue;
-
-            string zdoRace = GetZdoRace(p);
-            if (string.IsNullOrWhiteSpace(zdoRace)) continue;
-
-            string networkRace;
-            if (!NetworkRaces.TryGetValue(id, out networkRace) || networkRace != zdoRace)
-                NetworkRaces[id] = zdoRace;
-        }
-    }
-
-    private static string GetDevotion(Player player)
-    {
-        if (player == null) return "";
-        try
-        {
-            ZNetView zv = GetCachedZNetView(player); // 🆕 CACHE
-            if (zv == null || zv.GetZDO() == null) return "";
-            return zv.GetZDO().GetString(ZdoDevotionKey, "");
-        }
-        catch { return ""; }
-    }
-
-    private static bool HasDevotion(Player player)
-    {
-        return !string.IsNullOrWhiteSpace(GetDevotion(player));
-    }
-
-    private static void ClearDevotion(Player player)
-    {
-        if (player == null) return;
-        try
-        {
-            ZNetView zv = GetCachedZNetView(player); // 🆕 CACHE
-            if (zv != null && zv.GetZDO() != null) zv.GetZDO().Set(ZdoDevotionKey, "");
-        }
-        catch { }
-
-        if (player == Player.m_localPlayer) ClearLocalSavedDevotion();
-    }
-
-    private static bool SetDevotion(Player player, string god)
-    {
-        if (player == null || string.IsNullOrWhiteSpace(god)) return false;
-        if (HasDevotion(player)) return false;
-
-        try
-        {
-            ZNetView zv = GetCachedZNetView(player); // 🆕 CACHE
-            if (zv == null || zv.GetZDO() == null) return false;
-            zv.GetZDO().Set(ZdoDevotionKey, god);
-            return true;
-        }
-        catch { return false; }
-    }
-
-    private static bool TryGetDevotionConfig(Player player, out RaceConfig cfg)
-    {
-        cfg = null;
-
-        string god = GetDevotion(player);
-        if (string.IsNullOrWhiteSpace(god)) return false;
-
-        return Races.TryGetValue(god, out cfg) && cfg.Enabled.Value;
-    }
-
-    public static bool HasDevotionPublic(Player player)
-    {
-        return HasDevotion(player);
-    }
-
-    public static bool TryBecomeChampionPublic(Player player, string god)
-    {
-        if (player == null || Instance == null) return false;
-        if (DevotionEnabled != null && !DevotionEnabled.Value) return false;
-        if (god != RaceAesir && god != RaceVanir) return false;
-
-        RaceConfig cfg;
-        if (!Races.TryGetValue(god, out cfg) || !cfg.Enabled.Value) return false;
-        if (!SetDevotion(player, god)) return false;
-
-        if (player == Player.m_localPlayer) SaveLocalDevotion(god);
-
-        Instance.ApplyRaceWithDelays(player);
-        UpdateRaceStatusEffect(player, GetRace(player));
-        PlayChampionEffect(player);
-        return true;
-    }
-
-    private static bool HasSound(GameObject prefab)
-    {
-        return prefab != null &&
-               (prefab.GetComponentInChildren<AudioSource>(true) != null ||
-                prefab.GetComponentInChildren<ZSFX>(true) != null);
-    }
-
-    private static EffectList SilentCopy(EffectList source)
-    {
-        List<EffectList.EffectData> effects = new List<EffectList.EffectData>();
-
-        foreach (EffectList.EffectData effect in source.m_effectPrefabs)
-            if (effect != null && effect.m_prefab != null && !HasSound(effect.m_prefab))
-                effects.Add(effect);
-
-        return effects.Count > 0 ? new EffectList { m_effectPrefabs = effects.ToArray() } : null;
-    }
-
-    private static void PlayChampionEffect(Player player)
-    {
-        if (player == null || IsHeadless()) return;
-
-        try
-        {
-            if (!_championEffectsSearched && ObjectDB.instance != null)
-            {
-                _championEffectsSearched = true;
-                StatusEffect best = null;
-
-                foreach (StatusEffect s in ObjectDB.instance.m_StatusEffects)
+                Renderer rend = AltarPrefab.GetComponentInChildren<Renderer>();
+                if (rend != null)
                 {
-                    if (s == null || s.m_startEffects == null || s.m_startEffects.m_effectPrefabs == null || s.m_startEffects.m_effectPrefabs.Length == 0) continue;
-
-                    string n = s.name.ToLowerInvariant();
-                    if (!n.Contains("stamina") || (!n.Contains("potion") && !n.Contains("mead"))) continue;
-
-                    if (best == null || n.Contains("medium") || n.Contains("minor")) best = s;
+                    BoxCollider box = AltarPrefab.AddComponent<BoxCollider>();
+                    // Usa os bounds da malha (em espaço local do prefab).
+                    Bounds b = rend.localBounds;
+                    box.center = b.center;
+                    box.size = b.size;
+                    Logger.LogWarning("[ValheimRaces] 'altar_racas' não tinha Collider — criei um BoxCollider automático baseado na malha. Se ficar com hitbox estranha, adiciona um Collider certinho no Unity e ele passa a usar esse em vez do automático.");
                 }
-
-                if (best != null)
-                    _championEffects = SilentCopy(best.m_startEffects);
+                else
+                {
+                    Logger.LogWarning("[ValheimRaces] 'altar_racas' não tem Collider nem Renderer — o altar provavelmente não vai responder a interação.");
+                }
             }
 
-            if (_championEffects != null)
+            Piece piece = AltarPrefab.GetComponent<Piece>() ?? AltarPrefab.AddComponent<Piece>();
+            piece.m_name = Text_AltarNome.Value;
+            piece.m_description = Text_AltarDescricao.Value;
+            piece.m_icon = LoadIconFromEmbedded("altar_icon.rgba") ?? GetPlaceholderIcon();
+            piece.m_category = Piece.PieceCategory.Misc;
+            piece.m_enabled = true;
+
+            Logger.LogInfo("[ValheimRaces] Peça 'Altar das Raças' preparada — entra na tabela do Martelo quando o mundo carregar.");
+        }
+
+        /// <summary>Faz parse do config AltarRecipe ("ItemName:QTD,ItemName:QTD") em
+        /// Piece.Requirement[]. Item não encontrado no ObjectDB é pulado
+        /// com log.</summary>
+        static Piece.Requirement[] ParseAltarRecipe(ObjectDB objectDB, string recipe)
+        {
+            var list = new System.Collections.Generic.List<Piece.Requirement>();
+            if (!string.IsNullOrWhiteSpace(recipe))
             {
-                _championEffects.Create(player.transform.position, player.transform.rotation, player.transform, 1f);
+                string[] parts = recipe.Split(',');
+                foreach (string raw in parts)
+                {
+                    string[] kv = raw.Split(':');
+                    if (kv.Length != 2) continue;
+                    string itemName = kv[0].Trim();
+                    if (string.IsNullOrWhiteSpace(itemName)) continue;
+                    if (!int.TryParse(kv[1].Trim(), out int amount) || amount <= 0) continue;
+
+                    GameObject prefab = objectDB.GetItemPrefab(itemName);
+                    ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+                    if (drop == null)
+                    {
+                        Instance?.Logger.LogWarning("[ValheimRaces] Item '" + itemName + "' da receita do altar não encontrado — ignorado.");
+                        continue;
+                    }
+
+                    list.Add(new Piece.Requirement
+                    {
+                        m_resItem = drop,
+                        m_amount = amount,
+                        m_recover = true
+                    });
+                }
             }
-            else if (ZNetScene.instance != null)
+            // Fallback: se config vier vazia/inválida, usa Wood 10.
+            if (list.Count == 0)
             {
-                GameObject fxPrefab = ZNetScene.instance.GetPrefab("vfx_spawn_large");
-                if (fxPrefab != null && !HasSound(fxPrefab))
-                    UnityEngine.Object.Instantiate(fxPrefab, player.transform.position, player.transform.rotation);
+                GameObject woodPrefab = objectDB.GetItemPrefab("Wood");
+                ItemDrop woodDrop = woodPrefab != null ? woodPrefab.GetComponent<ItemDrop>() : null;
+                if (woodDrop != null) list.Add(new Piece.Requirement { m_resItem = woodDrop, m_amount = 10, m_recover = true });
+            }
+            return list.ToArray();
+        }
+
+        /// <summary>Retorna true se o player já está com a raça bloqueada.</summary>
+        public static bool HasChosenRaceViaAltar(Player p) => IsPlayerLocked(p);
+
+        public static bool HasPendingAltarSwitch(Player p)
+        {
+            if (p == null) return false;
+            long id = GetPlayerIdLong(p);
+            return id != 0L && PendingAltarSwitch.Contains(id);
+        }
+
+        /// <summary>Chamado quando o player escolhe uma raça pelo Altar.
+        /// Aplica a raça ao player local.</summary>
+        public static void ChooseRaceFromAltar(string race)
+        {
+            Player p = Player.m_localPlayer;
+            if (p == null || Instance == null) return;
+
+            // Se ainda tem pending switch, remove e prossegue — nova raça é aplicada como troca
+            long playerId = GetPlayerIdLong(p);
+            bool wasPendingSwitch = playerId != 0L && PendingAltarSwitch.Contains(playerId);
+            if (HasChosenRaceViaAltar(p) && !wasPendingSwitch) return;
+            if (wasPendingSwitch) PendingAltarSwitch.Remove(playerId);
+
+            TransformLocalPlayerFromMarketplace(race);
+        }
+
+        /// <summary>Marca o player como tendo uma troca de raça pendente pelo Altar. NÃO remove o lock
+        /// nem os ZDOs.</summary>
+        public static void SwitchRaceFromAltar(Player p)
+        {
+            if (Instance == null || p == null) return;
+
+            long playerId = GetPlayerIdLong(p);
+            if (playerId != 0L)
+                PendingAltarSwitch.Add(playerId);
+        }
+
+        void ApplyRaceWithDelays(Player p)
+        {
+            if (p == null) return;
+            ApplyRace(p);
+            if (!IsHeadless())
+            {
+                // As chamadas de 0.1/0.5/1/2s são segunda chance controlada;
+                // só a geração mais recente é aplicada.
+                int id = p.GetInstanceID();
+                int generation;
+                if (ApplyRaceCoroutineGeneration.TryGetValue(id, out int currentGen))
+                    generation = currentGen + 1;
+                else
+                    generation = 1;
+                ApplyRaceCoroutineGeneration[id] = generation;
+                StartCoroutine(ApplyRaceDelayed(p, Wait01, generation));
+                StartCoroutine(ApplyRaceDelayed(p, Wait05, generation));
+                StartCoroutine(ApplyRaceDelayed(p, Wait1, generation));
+                StartCoroutine(ApplyRaceDelayed(p, Wait2, generation));
             }
         }
-        catch (Exception ex)
+
+        System.Collections.IEnumerator ApplyRaceDelayed(Player p, WaitForSeconds wait, int generation)
         {
-            Instance?.Logger.LogWarning("Falha no efeito de Campeão: " + ex.Message);
+            yield return wait;
+            if (p == null) yield break;
+            int id = p.GetInstanceID();
+            // Se outra recompensa/troca/atualização aconteceu depois, este delay antigo é descartado.
+            if (!ApplyRaceCoroutineGeneration.TryGetValue(id, out int current) || current != generation) yield break;
+            ApplyRace(p);
         }
-    }
 
-    private static Vector3 GetFinalScale(Player player, string race)
-    {
-        Vector3 baseScale = GetRaceScale(race);
-        if (!HasDevotion(player)) return baseScale;
-
-        float mult = DevotionScaleBonus != null ? DevotionScaleBonus.Value : 1f;
-        return baseScale * mult;
-    }
-
-    private static string GetRace(Player player)
-    {
-        if (player == null) return "";
-
-        long id = GetPlayerIdLong(player);
-        if (id == 0L) return "";
-
-        string r;
-        if (NetworkRaces.TryGetValue(id, out r) && !string.IsNullOrWhiteSpace(r)) return r;
-
-        string zdoRace = GetZdoRace(player);
-        if (!string.IsNullOrWhiteSpace(zdoRace)) NetworkRaces[id] = zdoRace;
-        return zdoRace;
-    }
-
-    private bool SetRace(Player player, string race, bool lockPlayer, bool broadcast)
-    {
-        if (player == null || !IsRaceEnabled(race)) return false;
-
-        string oldRace = GetRace(player);
-        if (!string.IsNullOrWhiteSpace(oldRace) && oldRace != race) ClearDevotion(player);
-
-        InvalidateHeadCache(player);
-        long playerIdL = GetPlayerIdLong(player);
-        string visualKey = GetVisualKey(player);
-
-        if (!IsHeadless())
+        void QueueSkinRefresh(Player p, string race)
         {
-            bool oldApplying = IsApplyingRace;
+            if (IsHeadless() || p == null || string.IsNullOrWhiteSpace(race)) return;
+
+            string key = GetVisualKey(p);
+            if (string.IsNullOrWhiteSpace(key)) key = p.GetInstanceID().ToString();
+            float now = Time.time;
+
+            if (LastSkinRefreshRace.TryGetValue(key, out string lastSkinRace) && lastSkinRace == race &&
+                LastSkinRefreshRequest.TryGetValue(key, out float lastAt) && now - lastAt < 1.25f)
+                return;
+
+            LastSkinRefreshRequest[key] = now;
+            LastSkinRefreshRace[key] = race;
+            StartCoroutine(ForceSkinRefresh(p, race));
+        }
+
+        System.Collections.IEnumerator ForceSkinRefresh(Player p, string race)
+        {
+            yield return null;
+            ForceSkinNow(p, race);
+            yield return WaitSkin005;
+            ForceSkinNow(p, race);
+            yield return WaitSkin020;
+            ForceSkinNow(p, race);
+            yield return WaitSkin050;
+            ForceSkinNow(p, race);
+            yield return WaitSkin100;
+            ForceSkinNow(p, race);
+        }
+
+        void ForceSkinNow(Player p, string race)
+        {
+            if (p == null || string.IsNullOrWhiteSpace(race) || GetRace(p) != race) return;
+
+            bool old = IsApplyingRace;
             IsApplyingRace = true;
-            try { ResetHelmet(player); ResetSkin(player); }
-            finally { IsApplyingRace = oldApplying; }
-        }
-
-        CleanPlayerVisualCaches(playerIdL, visualKey);
-        SetEvolutionProgress(player, 0f);
-
-        if (playerIdL != 0L) NetworkRaces[playerIdL] = race;
-        if (RaceUsesForcedSkin(race)) CacheOriginalSkinIfNeeded(player);
-
-        ForceSetZdoRace(player, race);
-        ForceSetRaceVisualZdo(player, race);
-        if (player == Player.m_localPlayer) SaveLocalRace(race, lockPlayer || IsPlayerLocked(player));
-        if (broadcast) BroadcastRace(player, race, oldRace);
-        if (lockPlayer) SetZdoLocked(player, true);
-        return true;
-    }
-
-    private void AdminSetRace(Player target, string race)
-    {
-        if (target == null || !IsRaceEnabled(race)) return;
-
-        string oldRace = GetRace(target);
-        if (!string.IsNullOrWhiteSpace(oldRace) && oldRace != race) ClearDevotion(target);
-
-        long playerIdL = GetPlayerIdLong(target);
-        string visualKey = GetVisualKey(target);
-
-        SetEvolutionProgress(target, 0f);
-        InvalidateHeadCache(target);
-        if (playerIdL != 0L) NetworkRaces.Remove(playerIdL);
-        if (!string.IsNullOrWhiteSpace(visualKey)) LastAppliedRace[visualKey] = "";
-
-        if (!IsHeadless())
-        {
-            bool oldApplying = IsApplyingRace;
-            IsApplyingRace = true;
-            try { ResetHelmet(target); ResetSkin(target); }
-            finally { IsApplyingRace = oldApplying; }
-        }
-
-        CleanPlayerVisualCaches(playerIdL, visualKey);
-        if (playerIdL != 0L) NetworkRaces[playerIdL] = race;
-
-        ForceSetZdoRace(target, race);
-        ForceSetRaceVisualZdo(target, race);
-        if (target == Player.m_localPlayer) SaveLocalRace(race, IsPlayerLocked(target));
-        BroadcastRace(target, race, oldRace);
-        ApplyRaceWithDelays(target);
-        TopOffVitals(target);
-        if (!IsHeadless()) SpawnEffect(target);
-        if (target == Player.m_localPlayer) PlayTransformEmote();
-    }
-
-    private void AdminResetRace(Player target)
-    {
-        if (target == null) return;
-
-        try { ClearDevotion(target); } catch { }
-
-        long playerIdL = GetPlayerIdLong(target);
-        string visualKey = GetVisualKey(target);
-
-        try { SetEvolutionProgress(target, 0f); } catch { }
-
-        if (playerIdL != 0L) NetworkRaces.Remove(playerIdL);
-        if (!string.IsNullOrWhiteSpace(visualKey)) LastAppliedRace[visualKey] = "";
-
-        try { InvalidateHeadCache(target); } catch { }
-
-        int instId = target.GetInstanceID();
-        if (ApplyRaceCoroutineGeneration.ContainsKey(instId)) ApplyRaceCoroutineGeneration[instId]++;
-
-        try { ForceSetZdoRace(target, ""); } catch { }
-        try { ForceSetZdoVector(target, ZdoEarColorKey, InvalidColor); } catch { }
-        try { ForceSetZdoVector(target, ZdoSkinColorKey, InvalidColor); } catch { }
-
-        if (target == Player.m_localPlayer) lastBroadcastRace = null;
-
-        if (!IsHeadless())
-        {
-            try { ResetHelmet(target); } catch { }
-            try { ResetSkin(target); } catch { }
-        }
-
-        try { CleanPlayerVisualCaches(playerIdL, visualKey); } catch { }
-        try { ApplyScale(target, HumanScale); } catch { }
-
-        if (!IsHeadless())
-        {
             try
             {
-                Transform head = FindHead(target.transform, 0);
-                RemoveHeadAttachmentDirect(target.transform, "Ears");
-                RemoveHeadAttachmentDirect(target.transform, "OrcEars");
-                RemoveHeadAttachmentDirect(head, "HighElfEyes");
-                RemoveHeadAttachmentDirect(head, "OrcTuskUpper");
-                RemoveHeadAttachmentDirect(head, "OrcTuskLower");
-                RemoveHeadAttachmentDirect(target.transform, "Horn");
-            }
-            catch { }
-
-            try { RemovePlayerAttachment(target, "JotunFreeze"); } catch { }
-        }
-
-        try { ApplyRaceWithDelays(target); } catch { }
-        if (!IsHeadless()) {
-            try { UpdateRaceStatusEffect(target, ""); } catch { }
-        }
-    }
-
-    private void ResetRace(Player player, bool broadcast)
-    {
-        if (player == null) return;
-
-        ClearDevotion(player);
-        long playerIdL = GetPlayerIdLong(player);
-        string visualKey = GetVisualKey(player);
-
-        SetEvolutionProgress(player, 0f);
-        if (playerIdL != 0L) NetworkRaces.Remove(playerIdL);
-        if (!string.IsNullOrWhiteSpace(visualKey)) LastAppliedRace[visualKey] = "";
-
-        InvalidateHeadCache(player);
-
-        int instId = player.GetInstanceID();
-        if (ApplyRaceCoroutineGeneration.ContainsKey(instId)) ApplyRaceCoroutineGeneration[instId]++;
-
-        ForceSetZdoRace(player, "");
-        SetZdoLocked(player, false);
-        ForceSetZdoVector(player, ZdoEarColorKey, InvalidColor);
-        ForceSetZdoVector(player, ZdoSkinColorKey, InvalidColor);
-
-        if (player == Player.m_localPlayer)
-        {
-            ClearLocalSavedRace();
-            lastBroadcastRace = null;
-        }
-
-        if (!IsHeadless())
-        {
-            ResetHelmet(player);
-            ResetSkin(player);
-        }
-        CleanPlayerVisualCaches(playerIdL, visualKey);
-        ApplyScale(player, HumanScale);
-
-        if (!IsHeadless())
-        {
-            Transform head = FindHead(player.transform, 0);
-
-            RemoveHeadAttachmentDirect(player.transform, "Ears");
-            RemoveHeadAttachmentDirect(player.transform, "OrcEars");
-            RemoveHeadAttachmentDirect(head, "HighElfEyes");
-            RemoveHeadAttachmentDirect(head, "OrcTuskUpper");
-            RemoveHeadAttachmentDirect(head, "OrcTuskLower");
-            RemoveHeadAttachmentDirect(player.transform, "Horn");
-            RemovePlayerAttachment(player, "JotunFreeze");
-            RemoveConstantAura(player);
-        }
-
-        ApplyRaceWithDelays(player);
-        if (!IsHeadless()) {
-            UpdateRaceStatusEffect(player, "");
-        }
-        if (broadcast) BroadcastRace(player, "", "");
-    }
-
-    private static void CleanPlayerVisualCaches(long playerIdL, string visualKey)
-    {
-        if (!string.IsNullOrWhiteSpace(visualKey))
-        {
-            OriginalSkinColors.Remove(visualKey);
-            LastSkinRefreshRequest.Remove(visualKey);
-        }
-        if (playerIdL != 0L)
-        {
-            string idKey = playerIdL.ToString();
-            OriginalSkinColors.Remove(idKey);
-            LastSkinRefreshRequest.Remove(idKey);
-        }
-    }
-
-    private static bool IsPlayerLocked(Player player)
-    {
-        if (player == null) return false;
-        if (GetZdoLocked(player)) return true;
-        if (player == Player.m_localPlayer && !IsClientConnectedToRemoteServer() && HasSavedLocalRaceLocked()) return true;
-        return false;
-    }
-
-    private static Vector3 GetRaceEarColor(Player p, string race)
-    {
-        RaceConfig cfg;
-        if (!string.IsNullOrWhiteSpace(race) && Races.TryGetValue(race, out cfg))
-        {
-            Vector3 configuredColor = ParseColorConfig(cfg.EarColor, InvalidColor);
-            if (configuredColor.x >= 0f)
-            {
-                if (RaceUsesForcedSkin(race) && configuredColor == GetRaceSkinColor(race)) {
-                    return GetNetworkSkinColor(p, race);
+                if (RaceUsesForcedSkin(race))
+                {
+                    // usa cor sincronizada (network)
+                    ApplySkin(p, GetNetworkSkinColor(p, race));
                 }
-                return configuredColor;
+
+                Color ear = ToColor(GetRaceEarColor(p, race));
+                if (race == RaceJotun || race == RaceDwarf) ApplyOrcEars(p, ear);
+                else if (race == RaceDarkElf || race == RaceElf) ApplyEars(p, ear);
+
+                Transform head = GetCachedHead(p, race);
+                Transform eyes = head?.Find("HighElfEyes");
+                if (eyes != null) ApplyEyeColor(eyes, GetRaceEyeColor(race));
             }
-        }
-
-        Vector3 assigned = GetZdoVector(p, ZdoEarColorKey, InvalidColor);
-        if (assigned.x >= 0f) return assigned;
-
-        if (RaceUsesForcedSkin(race)) return GetNetworkSkinColor(p, race);
-
-        return Instance != null ? Instance.GetCurrentSkinVector(p) : Vector3.one;
-    }
-
-    private static Vector3 GetCalculatedRaceEarColor(Player p, string race)
-    {
-        RaceConfig cfg;
-        if (!string.IsNullOrWhiteSpace(race) && Races.TryGetValue(race, out cfg))
-        {
-            Vector3 configuredColor = ParseColorConfig(cfg.EarColor, InvalidColor);
-            if (configuredColor.x >= 0f)
+            finally
             {
-                if (RaceUsesForcedSkin(race) && configuredColor == GetRaceSkinColor(race)) {
-                    return GetNetworkSkinColor(p, race);
-                }
-                return configuredColor;
+                IsApplyingRace = old;
             }
         }
 
-        if (RaceUsesForcedSkin(race)) return GetNetworkSkinColor(p, race);
-        return Instance != null ? Instance.GetCurrentSkinVector(p) : Vector3.one;
-    }
-
-    private static Vector3 GetNetworkSkinColor(Player p, string race)
-    {
-        if (!RaceUsesForcedSkin(race)) return Vector3.one;
-
-        Vector3 raceColor = GetRaceSkinColor(race);
-        float minB = GetRaceMinSkinBrightness(race);
-        float maxB = GetRaceMaxSkinBrightness(race);
-
-        string visualKey = p != null ? GetVisualKey(p) : null;
-        Vector3 originalSkin;
-        if (!string.IsNullOrWhiteSpace(visualKey) &&
-            OriginalSkinColors.TryGetValue(visualKey, out originalSkin))
+        // Reaplica a raça com delays e, para raças com pele/orelhas próprias,
+        // agenda também o refresh da pele.
+        public void RequestOnlineVisualRefresh(Player p)
         {
-            return BlendRaceHueWithBrightness(raceColor, originalSkin, minB, maxB);
+            if (IsHeadless() || p == null) return;
+            string race = GetRace(p);
+            if (string.IsNullOrWhiteSpace(race)) return;
+
+            ApplyRaceWithDelays(p);
+            if (RaceUsesForcedSkin(race) || race == RaceElf || race == RaceDwarf || race == RaceValhallaKnight)
+                QueueSkinRefresh(p, race);
         }
 
-        Vector3 assigned = GetZdoVector(p, ZdoSkinColorKey, InvalidColor);
-        if (assigned.x >= 0f) return BlendRaceHueWithBrightness(raceColor, assigned, minB, maxB);
-
-        return raceColor;
-    }
-
-    private static Color GetRaceEyeColor(string race)
-    {
-        RaceConfig cfg;
-        if (!Races.TryGetValue(race, out cfg)) return Color.red;
-
-        Vector3 configured = ParseColorConfig(cfg.EyeColor, new Vector3(1f, 0f, 0f));
-        return configured.x < 0f ? Color.red : new Color(configured.x, configured.y, configured.z, 1f);
-    }
-
-    // Busca uma fonte nativa do Valheim pelo nome, com Arial como reserva. Cacheia o resultado:
-    // a busca completa via FindObjectsOfTypeAll só roda uma vez por nome de fonte.
-    public static Font GetValheimFont(string fontName)
-    {
-        Font cached;
-        if (ValheimFontCache.TryGetValue(fontName, out cached) && cached != null) return cached;
-
-        Font result = null;
-        List<string> available = new List<string>();
-        foreach (Font f in Resources.FindObjectsOfTypeAll<Font>())
+        public void RequestOnlineVisualRefresh(VisEquipment vis)
         {
-            if (f == null) continue;
-            available.Add(f.name);
-            if (f.name == fontName) result = f;
+            if (IsHeadless() || vis == null) return;
+            Player p = vis.GetComponent<Player>() ?? vis.GetComponentInParent<Player>();
+            if (p != null) RequestOnlineVisualRefresh(p);
         }
 
-        if (result == null)
+        // Reaplica pele, orelhas e olhos da raça depois que o visual
+        // vanilla é reconstruído.
+        public void ForceSkinAfterVanilla(Player p, string race)
         {
-            Instance?.Logger.LogWarning($"[ValheimRaces] Fonte '{fontName}' não encontrada — usando Arial. Fontes disponíveis nesse build: {string.Join(", ", available.Distinct())}");
-            result = Resources.GetBuiltinResource<Font>("Arial.ttf");
+            if (IsHeadless() || p == null || string.IsNullOrWhiteSpace(race)) return;
+            QueueSkinRefresh(p, race);
         }
-        ValheimFontCache[fontName] = result;
-        return result;
+
+        public void ForceSkinAfterVanilla(VisEquipment vis)
+        {
+            if (IsHeadless() || vis == null) return;
+            Player p = vis.GetComponent<Player>() ?? vis.GetComponentInParent<Player>();
+            if (p == null) return;
+            string race = GetRace(p);
+            if (RaceUsesForcedSkin(race) || race == RaceElf || race == RaceDwarf || race == RaceValhallaKnight)
+                QueueSkinRefresh(p, race);
+        }
+
+        // ---- Ears/head cache ----
+        Transform GetCachedHead(Player p, string race)
+        {
+            if (p == null) return null;
+            int id = p.GetInstanceID();
+            if (HeadCache.TryGetValue(id, out Transform cached) && HeadCacheRace.TryGetValue(id, out string cachedRace) && cachedRace == race && cached != null) return cached;
+            Transform head = FindHead(p.transform, 0);
+            HeadCache[id] = head;
+            HeadCacheRace[id] = race;
+            return head;
+        }
+
+        static void InvalidateHeadCache(Player p) { if (p == null) return; int id = p.GetInstanceID(); HeadCache.Remove(id); HeadCacheRace.Remove(id); }
+
+        // ---- ZNetView cache ----
+        // Evita GetComponent<ZNetView>() repetido em handlers de RPC e ZDO sync.
+        static ZNetView GetCachedZNetView(Player player)
+        {
+            if (player == null) return null;
+            int id = player.GetInstanceID();
+            if (ZNetViewCache.TryGetValue(id, out ZNetView cached) && cached != null) return cached;
+            ZNetView nv = player.GetComponent<ZNetView>();
+            if (nv != null) ZNetViewCache[id] = nv;
+            return nv;
+        }
     }
-}
