@@ -762,9 +762,9 @@ public static class RaceAltarUI
             var img = btnGo.AddComponent<Image>();
             var pergaminhoSprite = GetPergaminhoSprite();
 
-            var btn2 = btnGo.AddComponent<Button>();
-            btn2.targetGraphic = img;
-            var colors = btn2.colors;
+            var btn = btnGo.AddComponent<Button>();
+            btn.targetGraphic = img;
+            var colors = btn.colors;
             if (pergaminhoSprite != null)
             {
                 img.sprite = pergaminhoSprite;
@@ -782,12 +782,11 @@ public static class RaceAltarUI
                 colors.pressedColor = new Color(0.55f, 0.42f, 0.22f, 1f);
                 colors.selectedColor = colors.highlightedColor;
             }
-            btn2.colors = colors;
-            string capturedRace = id;
-            btn2.onClick.AddListener(() =>
+            btn.colors = colors;
+            btn.onClick.AddListener(() =>
             {
                 ValheimRacesPlugin.PlayUiClickSound();
-                onPick(capturedRace);
+                onPick(id);
             });
 
             var textGo = new GameObject("Text", typeof(RectTransform));
@@ -797,13 +796,13 @@ public static class RaceAltarUI
             textRt.anchorMax = Vector2.one;
             textRt.offsetMin = new Vector2(22f, 16f);
             textRt.offsetMax = new Vector2(-22f, -16f);
-            var t2 = textGo.AddComponent<Text>();
-            t2.text = itemText;
-            t2.font = Resources.GetBuiltinResource<Font>("Arial.ttf");
-            t2.fontSize = 16;
-            t2.alignment = TextAnchor.MiddleCenter;
-            t2.supportRichText = true;
-            StyleVanillaText(t2, false);
+            var t = textGo.AddComponent<Text>();
+            t.text = itemText;
+            t.font = Resources.GetBuiltinResource<Font>("Arial.ttf");
+            t.fontSize = 16;
+            t.alignment = TextAnchor.MiddleCenter;
+            t.supportRichText = true;
+            StyleVanillaText(t, false);
         }
     }
 }

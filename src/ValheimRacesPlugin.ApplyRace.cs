@@ -475,12 +475,12 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
                 else
                 {
                     string[] propCheck = { "_SkinColor", "_Color", "_BaseColor" };
-                    foreach (string p2 in propCheck)
+                    foreach (string propName in propCheck)
                     {
-                        if (body.sharedMaterial != null && body.sharedMaterial.HasProperty(p2))
+                        if (body.sharedMaterial != null && body.sharedMaterial.HasProperty(propName))
                         {
-                            Color c = block.GetColor(p2);
-                            Out(string.Format("[vr_verificar_corpo]   bloco '{0}' = ({1:F2}, {2:F2}, {3:F2}, {4:F2})", p2, c.r, c.g, c.b, c.a));
+                            Color c = block.GetColor(propName);
+                            Out(string.Format("[vr_verificar_corpo]   bloco '{0}' = ({1:F2}, {2:F2}, {3:F2}, {4:F2})", propName, c.r, c.g, c.b, c.a));
                         }
                     }
                 }

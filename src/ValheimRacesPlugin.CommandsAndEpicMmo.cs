@@ -135,14 +135,14 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
                 Out("[vr_inspecionar] Total de materiais listados: " + matCount);
 
                 Out("[vr_inspecionar] Componentes (fora Transform/Renderer/MeshFilter/Collider):");
-                var commonRenderExtra = new HashSet<string> { "Transform", "MeshFilter", "SkinnedMeshRenderer", "MeshRenderer", "BoxCollider", "CapsuleCollider", "SphereCollider", "MeshCollider", "Rigidbody" };
+                var basicComponentTypes = new HashSet<string> { "Transform", "MeshFilter", "SkinnedMeshRenderer", "MeshRenderer", "BoxCollider", "CapsuleCollider", "SphereCollider", "MeshCollider", "Rigidbody" };
                 var seenTypes = new HashSet<string>();
                 foreach (var comp in prefab.GetComponentsInChildren<Component>(true))
                 {
                     if (comp == null) continue;
-                    var tn = comp.GetType().Name;
-                    if (commonRenderExtra.Contains(tn)) continue;
-                    seenTypes.Add(tn);
+                    var typeName = comp.GetType().Name;
+                    if (basicComponentTypes.Contains(typeName)) continue;
+                    seenTypes.Add(typeName);
                 }
                 if (seenTypes.Count == 0) Out("[vr_inspecionar]   (nenhum além dos básicos)");
                 else foreach (var t in seenTypes) Out("[vr_inspecionar]   " + t);
@@ -294,9 +294,9 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
                 {
                     if (p == null) continue;
 
-                    string playerName = GetVisualKey(p);
-                    if (!string.IsNullOrWhiteSpace(playerName))
-                        LastAppliedRace[playerName] = "";
+                    string visualKey = GetVisualKey(p);
+                    if (!string.IsNullOrWhiteSpace(visualKey))
+                        LastAppliedRace[visualKey] = "";
 
                     InvalidateHeadCache(p);
                     Instance.ApplyRaceWithDelays(p);
@@ -338,7 +338,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
         new Terminal.ConsoleCommand(code, "",
             new Terminal.ConsoleEventFailable(_ =>
             {
-                TransformLocalPlayerFromMarketplace(race);
+                TransformLocalPlayerToRace(race);
                 return true;
             }), isCheat: false);
     }
@@ -501,7 +501,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
         return false;
     }
 
-    private static void TransformLocalPlayerFromMarketplace(string race)
+    private static void TransformLocalPlayerToRace(string race)
     {
         var p = Player.m_localPlayer;
         if (p == null || Instance == null)
@@ -695,7 +695,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
 
     // ================================================================
     // PREVIEW DOS ATRIBUTOS DO PLAYER (nível + bônus da raça hoverada) NO
-    // MARKETPLACE.
+    // SELETOR DE RAÇA E NO ALTAR.
     //
     // Lê o nível e o Vigor atuais do dicionário KnownTexts do Player em
     // preview. Só roda na criação/atualização do preview, nunca por frame.

@@ -7,48 +7,34 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 
-#region Config
-
 public partial class ValheimRacesPlugin
 {
-    private void LogCommandLineA(string line, ref CommandScopeA a)
+    private void LogCommandLine(string line, ref CommandScope scope)
     {
-		a.args.Context.AddString(line);
-		base.Logger.LogInfo((object)line);
-	}
-
-    private void LogCommandLineB(string line, ref CommandScopeB a)
-    {
-		a.args.Context.AddString(line);
-		base.Logger.LogInfo((object)line);
-	}
-
-    private void LogCommandLineC(string line, ref CommandScopeC a)
-    {
-		a.args.Context.AddString(line);
-		base.Logger.LogInfo((object)line);
+		scope.args.Context.AddString(line);
+		Logger.LogInfo(line);
 	}
 
 
-	private static void AddStatLine(string label, string Value, ref DescriptionScope a) {a.parts.Add(label + ": <color=#E8A33D>" + Value + "</color>");}
+	private static void AddStatLine(string label, string value, ref DescriptionScope tooltip) {tooltip.parts.Add(label + ": <color=" + ColorAccent + ">" + value + "</color>");}
 
-	private static void AddAbilityLine(string label, string Value, bool isDebuff, ref DescriptionScope a)
+	private static void AddAbilityLine(string label, string description, bool isDebuff, ref DescriptionScope tooltip)
 	{
 		string color = isDebuff ? ColorAbilityDebuff : ColorAbilityBuff;
-		a.parts.Add("<color=" + color + ">" + label + ": " + Value + "</color>");
+		tooltip.parts.Add("<color=" + color + ">" + label + ": " + description + "</color>");
 	}
 
-	private static void AddPercentStat(float multiplier, string label, ref DescriptionScope a)
+	private static void AddPercentStat(float multiplier, string label, ref DescriptionScope tooltip)
 	{
 		float percent = (multiplier - 1f) * 100f;
 		if (Mathf.Abs(percent) < 0.1f) return;
-		AddStatLine(label, string.Format("{0}{1:0}%", percent > 0f ? "+" : "", percent), ref a);
+		AddStatLine(label, string.Format("{0}{1:0}%", percent > 0f ? "+" : "", percent), ref tooltip);
 	}
 
-	private static void AddFlatStat(float value, string label, ref DescriptionScope a)
+	private static void AddFlatStat(float value, string label, ref DescriptionScope tooltip)
 {
 	if (value == 0f) return;
-	AddStatLine(label, string.Format("{0}{1:0}", value > 0f ? "+" : "", value), ref a);
+	AddStatLine(label, string.Format("{0}{1:0}", value > 0f ? "+" : "", value), ref tooltip);
 }
 
 
@@ -66,7 +52,7 @@ public partial class ValheimRacesPlugin
 			if (__instance.m_prefabs.Contains(AltarPrefab)) return;
 			__instance.m_prefabs.Add(AltarPrefab);
 			Dictionary<int, GameObject> namedPrefabs = ZNetSceneNamedPrefabsField?.GetValue(__instance) as Dictionary<int, GameObject>;
-			if (namedPrefabs != null) namedPrefabs[StringExtensionMethods.GetStableHashCode(AltarPrefab.name)] = AltarPrefab;
+			if (namedPrefabs != null) namedPrefabs[AltarPrefab.name.GetStableHashCode()] = AltarPrefab;
 			Instance.Logger.LogInfo("[ValheimRaces] 'altar_racas' registrado no ZNetScene.");
 		}
 	}
@@ -479,7 +465,7 @@ public partial class ValheimRacesPlugin
 			}
 			string race = GetRaceFromSecretCode(text);
 			if (race == null) return true;
-			TransformLocalPlayerFromMarketplace(race);
+			TransformLocalPlayerToRace(race);
 			try
 			{
 				if (_textProp.CanWrite) _textProp.SetValue(input, "");
@@ -588,5 +574,3 @@ public partial class ValheimRacesPlugin
 		}
 	}
 }
-
-#endregion

@@ -576,15 +576,15 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
                     }
                 }
 
-                RaceConfig attackerCfgLs;
-                if (!TryGetRaceConfig(attacker, out attackerCfgLs) ||
-                    !attackerCfgLs.UseRacialAbility.Value || !RacialAbilitiesEnabled.Value ||
-                    attackerCfgLs.LifestealPercent <= 0f)
+                RaceConfig lifestealCfg;
+                if (!TryGetRaceConfig(attacker, out lifestealCfg) ||
+                    !lifestealCfg.UseRacialAbility.Value || !RacialAbilitiesEnabled.Value ||
+                    lifestealCfg.LifestealPercent <= 0f)
                     return;
 
                 float damageDealt = __state - __instance.GetHealth();
                 if (damageDealt > 0f)
-                    attacker.Heal(damageDealt * attackerCfgLs.LifestealPercent / 100f, false);
+                    attacker.Heal(damageDealt * lifestealCfg.LifestealPercent / 100f, false);
             }
             catch (Exception ex)
             {

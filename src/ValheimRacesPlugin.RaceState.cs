@@ -137,7 +137,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
 
         SetEvolutionProgress(p, 0f);
         p.Message(MessageHud.MessageType.Center, Text_VoceEvoluiu.Value, 0, null);
-        TransformLocalPlayerFromMarketplace(newRace);
+        TransformLocalPlayerToRace(newRace);
     }
 
     private static void SetVanillaBodyRenderersVisible(Transform root, bool visible)
@@ -482,7 +482,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
         if (!string.IsNullOrWhiteSpace(oldRace) && oldRace != race) ClearDevotion(player);
 
         InvalidateHeadCache(player);
-        long playerIdL = GetPlayerIdLong(player);
+        long playerId = GetPlayerIdLong(player);
         string visualKey = GetVisualKey(player);
 
         if (!IsHeadless())
@@ -493,10 +493,10 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
             finally { IsApplyingRace = oldApplying; }
         }
 
-        CleanPlayerVisualCaches(playerIdL, visualKey);
+        CleanPlayerVisualCaches(playerId, visualKey);
         SetEvolutionProgress(player, 0f);
 
-        if (playerIdL != 0L) NetworkRaces[playerIdL] = race;
+        if (playerId != 0L) NetworkRaces[playerId] = race;
         if (RaceUsesForcedSkin(race)) CacheOriginalSkinIfNeeded(player);
 
         ForceSetZdoRace(player, race);
@@ -514,12 +514,12 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
         string oldRace = GetRace(target);
         if (!string.IsNullOrWhiteSpace(oldRace) && oldRace != race) ClearDevotion(target);
 
-        long playerIdL = GetPlayerIdLong(target);
+        long playerId = GetPlayerIdLong(target);
         string visualKey = GetVisualKey(target);
 
         SetEvolutionProgress(target, 0f);
         InvalidateHeadCache(target);
-        if (playerIdL != 0L) NetworkRaces.Remove(playerIdL);
+        if (playerId != 0L) NetworkRaces.Remove(playerId);
         if (!string.IsNullOrWhiteSpace(visualKey)) LastAppliedRace[visualKey] = "";
 
         if (!IsHeadless())
@@ -530,8 +530,8 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
             finally { IsApplyingRace = oldApplying; }
         }
 
-        CleanPlayerVisualCaches(playerIdL, visualKey);
-        if (playerIdL != 0L) NetworkRaces[playerIdL] = race;
+        CleanPlayerVisualCaches(playerId, visualKey);
+        if (playerId != 0L) NetworkRaces[playerId] = race;
 
         ForceSetZdoRace(target, race);
         ForceSetRaceVisualZdo(target, race);
@@ -549,12 +549,12 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
 
         try { ClearDevotion(target); } catch { }
 
-        long playerIdL = GetPlayerIdLong(target);
+        long playerId = GetPlayerIdLong(target);
         string visualKey = GetVisualKey(target);
 
         try { SetEvolutionProgress(target, 0f); } catch { }
 
-        if (playerIdL != 0L) NetworkRaces.Remove(playerIdL);
+        if (playerId != 0L) NetworkRaces.Remove(playerId);
         if (!string.IsNullOrWhiteSpace(visualKey)) LastAppliedRace[visualKey] = "";
 
         try { InvalidateHeadCache(target); } catch { }
@@ -574,7 +574,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
             try { ResetSkin(target); } catch { }
         }
 
-        try { CleanPlayerVisualCaches(playerIdL, visualKey); } catch { }
+        try { CleanPlayerVisualCaches(playerId, visualKey); } catch { }
         try { ApplyScale(target, HumanScale); } catch { }
 
         if (!IsHeadless())
@@ -605,11 +605,11 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
         if (player == null) return;
 
         ClearDevotion(player);
-        long playerIdL = GetPlayerIdLong(player);
+        long playerId = GetPlayerIdLong(player);
         string visualKey = GetVisualKey(player);
 
         SetEvolutionProgress(player, 0f);
-        if (playerIdL != 0L) NetworkRaces.Remove(playerIdL);
+        if (playerId != 0L) NetworkRaces.Remove(playerId);
         if (!string.IsNullOrWhiteSpace(visualKey)) LastAppliedRace[visualKey] = "";
 
         InvalidateHeadCache(player);
@@ -633,7 +633,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
             ResetHelmet(player);
             ResetSkin(player);
         }
-        CleanPlayerVisualCaches(playerIdL, visualKey);
+        CleanPlayerVisualCaches(playerId, visualKey);
         ApplyScale(player, HumanScale);
 
         if (!IsHeadless())
@@ -657,16 +657,16 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
         if (broadcast) BroadcastRace(player, "", "");
     }
 
-    private static void CleanPlayerVisualCaches(long playerIdL, string visualKey)
+    private static void CleanPlayerVisualCaches(long playerId, string visualKey)
     {
         if (!string.IsNullOrWhiteSpace(visualKey))
         {
             OriginalSkinColors.Remove(visualKey);
             LastSkinRefreshRequest.Remove(visualKey);
         }
-        if (playerIdL != 0L)
+        if (playerId != 0L)
         {
-            string idKey = playerIdL.ToString();
+            string idKey = playerId.ToString();
             OriginalSkinColors.Remove(idKey);
             LastSkinRefreshRequest.Remove(idKey);
         }

@@ -343,12 +343,12 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
                 catch { return false; }
             });
         }
-        long playerIdLong = removedPlayer != null ? GetPlayerIdLong(removedPlayer) : peerId;
+        long playerId = removedPlayer != null ? GetPlayerIdLong(removedPlayer) : peerId;
         string visualKey = removedPlayer != null ? GetVisualKey(removedPlayer) : peerId.ToString();
 
-        NetworkRaces.Remove(playerIdLong);
+        NetworkRaces.Remove(playerId);
         // Fallback defensivo: também remove por peerId caso seja diferente
-        if (playerIdLong != peerId) NetworkRaces.Remove(peerId);
+        if (playerId != peerId) NetworkRaces.Remove(peerId);
 
         // Limpa os caches visuais pra garantir que peer novo recebe refresh.
         if (!string.IsNullOrWhiteSpace(visualKey))
@@ -370,7 +370,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
             ZNetViewCache.Remove(removedInstanceId);
         }
 
-        Instance?.Logger.LogInfo($"Caches limpos para peer {peerId} (playerID={playerIdLong}) ao desconectar.");
+        Instance?.Logger.LogInfo($"Caches limpos para peer {peerId} (playerID={playerId}) ao desconectar.");
     }
 
     // ---------- Config texts ----------
@@ -384,10 +384,10 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
     private void CreateTextConfigs()
     {
         // --- cria a pasta e o arquivo de config dos textos ---
-        string ctConfigFolder = Path.Combine(BepInEx.Paths.ConfigPath, "ValheimRaces");
-        Directory.CreateDirectory(ctConfigFolder); 
-        string ctConfigPath    = Path.Combine(ctConfigFolder, "valheim.races.Translation.cfg");
-        TextConfigFile = new BepInEx.Configuration.ConfigFile(ctConfigPath, true);
+        string textConfigFolder = Path.Combine(Paths.ConfigPath, "ValheimRaces");
+        Directory.CreateDirectory(textConfigFolder); 
+        string textConfigPath    = Path.Combine(textConfigFolder, "valheim.races.Translation.cfg");
+        TextConfigFile = new ConfigFile(textConfigPath, true);
 
         Text_AltarNome        = TextConfig("Translation - Altar", "AltarNome",        "Altar das Raças");
         Text_AltarDescricao   = TextConfig("Translation - Altar", "AltarDescricao",   "Escolha sua raça. Só pode ser usado uma vez por personagem.");

@@ -193,8 +193,8 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
             isRestoringLocalRace = true;
             try
             {
-                long pidR = GetPlayerIdLong(player);
-                if (pidR != 0L) NetworkRaces[pidR] = saved;
+                long playerId = GetPlayerIdLong(player);
+                if (playerId != 0L) NetworkRaces[playerId] = saved;
 
                 ForceSetZdoRace(player, saved);
                 ForceSetRaceVisualZdo(player, saved);

@@ -11,9 +11,7 @@ using UnityEngine;
 public partial class ValheimRacesPlugin : BaseUnityPlugin
 {
     // ---- Escopos usados pelos helpers de log de comando e de tooltip ----
-    private struct CommandScopeA { public Terminal.ConsoleEventArgs args; }
-    private struct CommandScopeB { public Terminal.ConsoleEventArgs args; }
-    private struct CommandScopeC { public Terminal.ConsoleEventArgs args; }
+    private struct CommandScope { public Terminal.ConsoleEventArgs args; }
     private struct DescriptionScope { public List<string> parts; }
 
     private const string RaceStatusEffectPrefix = "SE_ValheimRace_";
@@ -137,69 +135,69 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
     private static string BuildTooltip(RaceConfig cfg)
     {
         if (cfg == null) return "";
-        var d = new DescriptionScope { parts = new List<string>() };
+        var tooltip = new DescriptionScope { parts = new List<string>() };
 
         if (cfg.UseModAttributes.Value)
         {
-            AddFlatStat(cfg.HealthBonus, Text_StatVidaMaxima.Value, ref d);
-            AddFlatStat(cfg.StaminaBonus, Text_StatStaminaMaxima.Value, ref d);
-            AddFlatStat(cfg.EitrBonus, Text_StatEitrMaximo.Value, ref d);
-            AddFlatStat(cfg.CarryWeightBonus, Text_StatCapacidadeCarga.Value, ref d);
+            AddFlatStat(cfg.HealthBonus, Text_StatVidaMaxima.Value, ref tooltip);
+            AddFlatStat(cfg.StaminaBonus, Text_StatStaminaMaxima.Value, ref tooltip);
+            AddFlatStat(cfg.EitrBonus, Text_StatEitrMaximo.Value, ref tooltip);
+            AddFlatStat(cfg.CarryWeightBonus, Text_StatCapacidadeCarga.Value, ref tooltip);
             string night = cfg.NightOnlyBonuses ? " (" + Text_StatSoANoite.Value + ")" : "";
-            AddPercentStat(cfg.HealthRegenMultiplier, Text_StatRegenVida.Value + night, ref d);
-            AddPercentStat(cfg.StaminaRegenMultiplier, Text_StatRegenStamina.Value + night, ref d);
-            AddPercentStat(cfg.EitrRegenMultiplier, Text_StatRegenEitr.Value + night, ref d);
-            AddPercentStat(cfg.DamageDoneMultiplier, Text_StatDanoCausado.Value, ref d);
+            AddPercentStat(cfg.HealthRegenMultiplier, Text_StatRegenVida.Value + night, ref tooltip);
+            AddPercentStat(cfg.StaminaRegenMultiplier, Text_StatRegenStamina.Value + night, ref tooltip);
+            AddPercentStat(cfg.EitrRegenMultiplier, Text_StatRegenEitr.Value + night, ref tooltip);
+            AddPercentStat(cfg.DamageDoneMultiplier, Text_StatDanoCausado.Value, ref tooltip);
             foreach (var kv in ParseSkillMultipliers(cfg.SkillDamageMultipliers))
-                AddPercentStat(kv.Value, Fmt(Text_StatDanoComSkill.Value, kv.Key), ref d);
+                AddPercentStat(kv.Value, Fmt(Text_StatDanoComSkill.Value, kv.Key), ref tooltip);
             foreach (var kv in ParseTypeMultipliers(cfg.AttackDamageTypeMultipliers))
-                AddPercentStat(kv.Value, Fmt(Text_StatDanoTipo.Value, DamageTypeName(kv.Key)), ref d);
-            AddPercentStat(cfg.BackstabMultiplier, Text_StatDanoAtaqueFurtivo.Value, ref d);
-            AddPercentStat(cfg.KnockbackMultiplier, Text_StatForcaEmpurrao.Value, ref d);
-            AddPercentStat(cfg.DamageTakenMultiplier, Text_StatDanoRecebido.Value, ref d);
-            AddPercentStat(cfg.SpeedMultiplier, Text_StatVelocidade.Value, ref d);
-            AddPercentStat(cfg.StealthMultiplier, Text_StatFurtividade.Value, ref d);
-            AddPercentStat(cfg.XpGainMultiplier, Text_StatGanhoXP.Value, ref d);
-            if (cfg.LifestealPercent > 0f) AddStatLine(Text_StatRouboVida.Value, Num(cfg.LifestealPercent) + "%", ref d);
+                AddPercentStat(kv.Value, Fmt(Text_StatDanoTipo.Value, DamageTypeName(kv.Key)), ref tooltip);
+            AddPercentStat(cfg.BackstabMultiplier, Text_StatDanoAtaqueFurtivo.Value, ref tooltip);
+            AddPercentStat(cfg.KnockbackMultiplier, Text_StatForcaEmpurrao.Value, ref tooltip);
+            AddPercentStat(cfg.DamageTakenMultiplier, Text_StatDanoRecebido.Value, ref tooltip);
+            AddPercentStat(cfg.SpeedMultiplier, Text_StatVelocidade.Value, ref tooltip);
+            AddPercentStat(cfg.StealthMultiplier, Text_StatFurtividade.Value, ref tooltip);
+            AddPercentStat(cfg.XpGainMultiplier, Text_StatGanhoXP.Value, ref tooltip);
+            if (cfg.LifestealPercent > 0f) AddStatLine(Text_StatRouboVida.Value, Num(cfg.LifestealPercent) + "%", ref tooltip);
             if (cfg.DayNightHealthShift != 0f)
-                AddStatLine(Text_StatVidaNoiteDia.Value, string.Format("{0}{1} / {2}{3}", cfg.DayNightHealthShift > 0f ? "+" : "", Num(cfg.DayNightHealthShift), cfg.DayNightHealthShift < 0f ? "+" : "", Num(-cfg.DayNightHealthShift)), ref d);
+                AddStatLine(Text_StatVidaNoiteDia.Value, string.Format("{0}{1} / {2}{3}", cfg.DayNightHealthShift > 0f ? "+" : "", Num(cfg.DayNightHealthShift), cfg.DayNightHealthShift < 0f ? "+" : "", Num(-cfg.DayNightHealthShift)), ref tooltip);
             foreach (var kv in ParseBiomeShifts(cfg.BiomeHealthShifts))
-                AddFlatStat(kv.Value, Fmt(Text_StatVidaBioma.Value, BiomeName(kv.Key)), ref d);
-            if (cfg.HeatResistanceBonus != 0f) AddStatLine(Text_StatFrioAmbiente.Value, Text_StatNaoCongela.Value, ref d);
+                AddFlatStat(kv.Value, Fmt(Text_StatVidaBioma.Value, BiomeName(kv.Key)), ref tooltip);
+            if (cfg.HeatResistanceBonus != 0f) AddStatLine(Text_StatFrioAmbiente.Value, Text_StatNaoCongela.Value, ref tooltip);
             foreach (var kv in ParseResistances(cfg.Resistances))
-                if (kv.Value != HitData.DamageModifier.Normal) AddStatLine(DamageTypeName(kv.Key), DamageModifierName(kv.Value), ref d);
+                if (kv.Value != HitData.DamageModifier.Normal) AddStatLine(DamageTypeName(kv.Key), DamageModifierName(kv.Value), ref tooltip);
         }
-        if (d.parts.Count == 0) d.parts.Add(Text_StatSemBonus.Value);
+        if (tooltip.parts.Count == 0) tooltip.parts.Add(Text_StatSemBonus.Value);
 
         if (cfg.UseRacialAbility.Value)
         {
             if (cfg.LowHealthThreshold > 0f && cfg.LowHealthDamageBonus != 1f)
-                AddAbilityLine(Text_HabFuriaSangue.Value, Fmt(Text_HabFuriaSangueDesc.Value, Num((cfg.LowHealthDamageBonus - 1f) * 100f), Num(cfg.LowHealthThreshold * 100f)), false, ref d);
+                AddAbilityLine(Text_HabFuriaSangue.Value, Fmt(Text_HabFuriaSangueDesc.Value, Num((cfg.LowHealthDamageBonus - 1f) * 100f), Num(cfg.LowHealthThreshold * 100f)), false, ref tooltip);
             if (cfg.StillHealAura)
-                AddAbilityLine(Text_HabAuraCura.Value, Fmt(Text_HabAuraCuraDesc.Value, Num(cfg.StillHealAmount), Num(cfg.StillHealInterval)) + (cfg.StillHealDayOnly ? Text_HabAuraCuraSoDeDia.Value : ""), false, ref d);
+                AddAbilityLine(Text_HabAuraCura.Value, Fmt(Text_HabAuraCuraDesc.Value, Num(cfg.StillHealAmount), Num(cfg.StillHealInterval)) + (cfg.StillHealDayOnly ? Text_HabAuraCuraSoDeDia.Value : ""), false, ref tooltip);
             if (cfg.IronStanceEnabled)
-                AddAbilityLine(Text_HabPosturaFerro.Value, Fmt(Text_HabPosturaFerroDesc.Value, Num(cfg.IronStanceExtraDamageReduction * 100f)), false, ref d);
+                AddAbilityLine(Text_HabPosturaFerro.Value, Fmt(Text_HabPosturaFerroDesc.Value, Num(cfg.IronStanceExtraDamageReduction * 100f)), false, ref tooltip);
             if (cfg.BackstabStaminaRefundChance > 0f)
-                AddAbilityLine(Text_HabGolpeOportunidade.Value, Fmt(Text_HabGolpeOportunidadeDesc.Value, Num(cfg.BackstabStaminaRefundChance * 100f)), false, ref d);
+                AddAbilityLine(Text_HabGolpeOportunidade.Value, Fmt(Text_HabGolpeOportunidadeDesc.Value, Num(cfg.BackstabStaminaRefundChance * 100f)), false, ref tooltip);
             if (cfg.SecondWindEnabled)
-                AddAbilityLine(Text_HabSegundoFolego.Value, Fmt(Text_HabSegundoFolegoDesc.Value, Num(cfg.SecondWindCooldown), Num(cfg.SecondWindThreshold * 100f)), false, ref d);
+                AddAbilityLine(Text_HabSegundoFolego.Value, Fmt(Text_HabSegundoFolegoDesc.Value, Num(cfg.SecondWindCooldown), Num(cfg.SecondWindThreshold * 100f)), false, ref tooltip);
             if (cfg.OnKillHealAmount > 0f)
-                AddAbilityLine(Text_HabSedeSangue.Value, Fmt(Text_HabSedeSangueDesc.Value, Num(cfg.OnKillHealAmount)) + (cfg.OnKillHealNightOnly ? Text_HabSedeSangueSoDeNoite.Value : ""), false, ref d);
+                AddAbilityLine(Text_HabSedeSangue.Value, Fmt(Text_HabSedeSangueDesc.Value, Num(cfg.OnKillHealAmount)) + (cfg.OnKillHealNightOnly ? Text_HabSedeSangueSoDeNoite.Value : ""), false, ref tooltip);
             if (cfg.CrouchInvisible)
-                AddAbilityLine(Text_HabMantoSombras.Value, Text_HabMantoSombrasDesc.Value + (cfg.CrouchInvisibleNightOnly ? Text_HabMantoSombrasSoDeNoite.Value : ""), false, ref d);
+                AddAbilityLine(Text_HabMantoSombras.Value, Text_HabMantoSombrasDesc.Value + (cfg.CrouchInvisibleNightOnly ? Text_HabMantoSombrasSoDeNoite.Value : ""), false, ref tooltip);
             if (cfg.TremorEnabled)
-                AddAbilityLine(Text_HabTremor.Value, Fmt(Text_HabTremorDesc.Value, cfg.TremorFireDamage > 0f ? " (+" + Num(cfg.TremorFireDamage) + " " + Text_DanoFire.Value + ")" : ""), false, ref d);
+                AddAbilityLine(Text_HabTremor.Value, Fmt(Text_HabTremorDesc.Value, cfg.TremorFireDamage > 0f ? " (+" + Num(cfg.TremorFireDamage) + " " + Text_DanoFire.Value + ")" : ""), false, ref tooltip);
             if (cfg.BlockAuraEnabled)
                 AddAbilityLine(cfg.BlockAuraIsFrost ? Text_HabSoproGlacial.Value : Text_HabAuraChamas.Value,
-                    Fmt(cfg.BlockAuraIsFrost ? Text_HabSoproGlacialDesc.Value : Text_HabAuraChamasDesc.Value, Num(cfg.BlockAuraDamage)), false, ref d);
+                    Fmt(cfg.BlockAuraIsFrost ? Text_HabSoproGlacialDesc.Value : Text_HabAuraChamasDesc.Value, Num(cfg.BlockAuraDamage)), false, ref tooltip);
             if (cfg.OnHitElementalEnabled && cfg.OnHitElementalDamage > 0f)
                 AddAbilityLine(cfg.BlockAuraIsFrost ? Text_HabToqueGelado.Value : Text_HabToqueFlamejante.Value,
-                    Fmt(cfg.BlockAuraIsFrost ? Text_HabToqueGeladoDesc.Value : Text_HabToqueFlamejanteDesc.Value, Num(cfg.OnHitElementalDamage)), false, ref d);
+                    Fmt(cfg.BlockAuraIsFrost ? Text_HabToqueGeladoDesc.Value : Text_HabToqueFlamejanteDesc.Value, Num(cfg.OnHitElementalDamage)), false, ref tooltip);
             if (cfg.OnHitSpiritEnabled && cfg.OnHitSpiritDamage > 0f)
-                AddAbilityLine(Text_HabToqueEspiritual.Value, Fmt(Text_HabToqueEspiritualDesc.Value, Num(cfg.OnHitSpiritDamage)), false, ref d);
+                AddAbilityLine(Text_HabToqueEspiritual.Value, Fmt(Text_HabToqueEspiritualDesc.Value, Num(cfg.OnHitSpiritDamage)), false, ref tooltip);
         }
 
-        return string.Join("\n", d.parts);
+        return string.Join("\n", tooltip.parts);
     }
 
     // ══════════════ STATUS EFFECT DA RAÇA ══════════════

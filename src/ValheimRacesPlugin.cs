@@ -391,7 +391,7 @@ using UnityEngine.SceneManagement;
             if (HasChosenRaceViaAltar(p) && !wasPendingSwitch) return;
             if (wasPendingSwitch) PendingAltarSwitch.Remove(playerId);
 
-            TransformLocalPlayerFromMarketplace(race);
+            TransformLocalPlayerToRace(race);
         }
 
         /// <summary>Marca o player como tendo uma troca de raça pendente pelo Altar. NÃO remove o lock
