@@ -484,12 +484,12 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
 
             z.Set(ZdoRaceKey, "");
             z.Set(ZdoLockedKey, false);
-            z.Set("ValheimRaceEarColor_x", -1f);
-            z.Set("ValheimRaceEarColor_y", -1f);
-            z.Set("ValheimRaceEarColor_z", -1f);
-            z.Set("ValheimRaceSkinColor_x", -1f);
-            z.Set("ValheimRaceSkinColor_y", -1f);
-            z.Set("ValheimRaceSkinColor_z", -1f);
+            z.Set(ZdoEarColorKey + "_x", -1f);
+            z.Set(ZdoEarColorKey + "_y", -1f);
+            z.Set(ZdoEarColorKey + "_z", -1f);
+            z.Set(ZdoSkinColorKey + "_x", -1f);
+            z.Set(ZdoSkinColorKey + "_y", -1f);
+            z.Set(ZdoSkinColorKey + "_z", -1f);
 
             // Remove the stale NetworkRaces entry so later reads cannot
             // return old race data.
@@ -728,11 +728,11 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
 
         if (!(KnownTextsField.GetValue(player) is Dictionary<string, string> texts)) return false;
 
-        if (texts.TryGetValue("EpicMMOSystem_LevelSystem_Level", out string levelStr) && int.TryParse(levelStr, out int lvl))
+        if (texts.TryGetValue(MmoKeyPrefix + "Level", out string levelStr) && int.TryParse(levelStr, out int lvl))
             level = lvl;
 
         int vigor = 0;
-        if (texts.TryGetValue("EpicMMOSystem_LevelSystem_Vigour", out string vigorStr) && int.TryParse(vigorStr, out int vg))
+        if (texts.TryGetValue(MmoKeyPrefix + "Vigour", out string vigorStr) && int.TryParse(vigorStr, out int vg))
             vigor = vg;
 
         // Bonus de Vigor × configuração "addHp" do EpicMMO.
@@ -757,8 +757,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
             parts.Add($"<color={color}>{sign}{bonuses[i]}</color> {MmoParamNamesPt[i]}");
         }
 
-        string divider = " <color=#6b5a3f>·</color> ";
-        return string.Join(divider, parts);
+        return string.Join($" <color={MmoDividerColor}>·</color> ", parts);
     }
 
     // Linha com o bônus de atributo da raça hoverada, pra ser concatenada na

@@ -423,7 +423,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
         if (Player.m_localPlayer == null) return;
 
         var currentPos = Player.m_localPlayer.transform.position;
-        var sqrRadius = 3600f;
+        var sqrRadius = RaceApplyMaxDistance * RaceApplyMaxDistance;
 
         foreach (var player in Player.GetAllPlayers())
         {

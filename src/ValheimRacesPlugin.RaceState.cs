@@ -99,7 +99,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
         if (p == null) return 0f;
         try
         {
-            ZNetView zv = GetCachedZNetView(p); // 🆕 CACHE
+            ZNetView zv = GetCachedZNetView(p);
             if (zv == null || zv.GetZDO() == null) return 0f;
             return zv.GetZDO().GetFloat(ZdoEvoProgressKey, 0f);
         }
@@ -111,7 +111,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
         if (p == null) return;
         try
         {
-            ZNetView zv = GetCachedZNetView(p); // 🆕 CACHE
+            ZNetView zv = GetCachedZNetView(p);
             if (zv == null || zv.GetZDO() == null) return;
             zv.GetZDO().Set(ZdoEvoProgressKey, value);
         }
@@ -200,10 +200,10 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
 
         try
         {
-            ZNetView zv = GetCachedZNetView(player); // 🆕 CACHE
+            ZNetView zv = GetCachedZNetView(player);
             if (zv == null || zv.GetZDO() == null) return;
             zv.GetZDO().Set(ZdoRaceKey, race ?? "");
-            zv.GetZDO().Set(ZdoRaceVersionKey, 1);
+            zv.GetZDO().Set(ZdoRaceVersionKey, CurrentRaceDataVersion);
         }
         catch { }
     }
@@ -221,7 +221,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
 
         try
         {
-            ZNetView zv = GetCachedZNetView(player); // 🆕 CACHE
+            ZNetView zv = GetCachedZNetView(player);
             if (zv == null || zv.GetZDO() == null) return;
             zv.GetZDO().Set(key + "_x", value.x);
             zv.GetZDO().Set(key + "_y", value.y);
@@ -236,16 +236,16 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
 
         try
         {
-            ZNetView zv = GetCachedZNetView(player); // 🆕 CACHE
+            ZNetView zv = GetCachedZNetView(player);
             if (zv == null || zv.GetZDO() == null) return "";
             ZDO zdo = zv.GetZDO();
             string r = zdo.GetString(ZdoRaceKey, "");
             if (string.IsNullOrWhiteSpace(r)) return "";
 
             int version = zdo.GetInt(ZdoRaceVersionKey, 0);
-            if (version != 1)
+            if (version != CurrentRaceDataVersion)
             {
-                zdo.Set(ZdoRaceVersionKey, 1);
+                zdo.Set(ZdoRaceVersionKey, CurrentRaceDataVersion);
             }
 
             return r;
@@ -259,7 +259,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
 
         try
         {
-            ZNetView zv = GetCachedZNetView(player); // 🆕 CACHE
+            ZNetView zv = GetCachedZNetView(player);
             if (zv == null || zv.GetZDO() == null) return;
             zv.GetZDO().Set(ZdoLockedKey, locked);
         }
@@ -272,7 +272,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
 
         try
         {
-            ZNetView zv = GetCachedZNetView(player); // 🆕 CACHE
+            ZNetView zv = GetCachedZNetView(player);
             if (zv == null || zv.GetZDO() == null) return false;
             return zv.GetZDO().GetBool(ZdoLockedKey, false);
         }
@@ -285,7 +285,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
 
         try
         {
-            ZNetView zv = GetCachedZNetView(player); // 🆕 CACHE
+            ZNetView zv = GetCachedZNetView(player);
             if (zv == null || zv.GetZDO() == null) return fallback;
             float x = zv.GetZDO().GetFloat(key + "_x", fallback.x);
             float y = zv.GetZDO().GetFloat(key + "_y", fallback.y);
@@ -317,7 +317,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
         if (player == null) return "";
         try
         {
-            ZNetView zv = GetCachedZNetView(player); // 🆕 CACHE
+            ZNetView zv = GetCachedZNetView(player);
             if (zv == null || zv.GetZDO() == null) return "";
             return zv.GetZDO().GetString(ZdoDevotionKey, "");
         }
@@ -334,7 +334,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
         if (player == null) return;
         try
         {
-            ZNetView zv = GetCachedZNetView(player); // 🆕 CACHE
+            ZNetView zv = GetCachedZNetView(player);
             if (zv != null && zv.GetZDO() != null) zv.GetZDO().Set(ZdoDevotionKey, "");
         }
         catch { }
@@ -349,7 +349,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
 
         try
         {
-            ZNetView zv = GetCachedZNetView(player); // 🆕 CACHE
+            ZNetView zv = GetCachedZNetView(player);
             if (zv == null || zv.GetZDO() == null) return false;
             zv.GetZDO().Set(ZdoDevotionKey, god);
             return true;

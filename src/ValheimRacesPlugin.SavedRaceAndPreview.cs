@@ -12,7 +12,7 @@ using TMPro;
 
 public partial class ValheimRacesPlugin : BaseUnityPlugin
 {
-    // ══════════════ SINCRONIZAÇÃO DE DOLLS EXTERNOS (Diag+Fix AzuEPI/Harmony) ══════════════
+    // ══════════════ SINCRONIZAÇÃO DE DOLLS EXTERNOS ══════════════
     public static void SyncExternalDolls()
     {
         if (IsHeadless() || Instance == null || Player.m_localPlayer == null) return;

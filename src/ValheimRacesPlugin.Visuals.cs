@@ -43,16 +43,16 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
     private static readonly string[] MmoParamNames = new[] { "Strength", "Agility", "Intellect", "Body", "Vigour", "Special" };
     private static readonly Dictionary<string, int[]> RaceMmoAttributeBonus = new Dictionary<string, int[]>
     {
-        { "humano", new[] { 2, 2, 2, 2, 2, 2 } },
-        { "elfodaluz", new[] { 0, 5, 5, 0, 1, 3 } },
-        { "elfodanoite", new[] { 0, 6, 2, 0, 1, 4 } },
-        { "anao", new[] { 5, 0, 0, 6, 3, 1 } },
-        { "jotun", new[] { 5, 0, 0, 7, 3, 1 } },
-        { "efrit", new[] { 3, 0, 7, 0, 1, 3 } },
-        { "orc", new[] { 6, 0, 0, 7, 2, 1 } },
-        { "aesir", new[] { 7, 3, 2, 7, 3, 3 } },
-        { "vanir", new[] { 2, 4, 4, 3, 7, 5 } },
-        { "cavaleirovalhalla", new[] { 6, 4, 3, 6, 2, 3 } }
+        { RaceHuman, new[] { 2, 2, 2, 2, 2, 2 } },
+        { RaceElf, new[] { 0, 5, 5, 0, 1, 3 } },
+        { RaceDarkElf, new[] { 0, 6, 2, 0, 1, 4 } },
+        { RaceDwarf, new[] { 5, 0, 0, 6, 3, 1 } },
+        { RaceJotun, new[] { 5, 0, 0, 7, 3, 1 } },
+        { RaceEfrit, new[] { 3, 0, 7, 0, 1, 3 } },
+        { RaceOrc, new[] { 6, 0, 0, 7, 2, 1 } },
+        { RaceAesir, new[] { 7, 3, 2, 7, 3, 3 } },
+        { RaceVanir, new[] { 2, 4, 4, 3, 7, 5 } },
+        { RaceValhallaKnight, new[] { 6, 4, 3, 6, 2, 3 } }
     };
 
     private static readonly FieldInfo KnownTextsField = AccessTools.Field(typeof(Player), "m_knownTexts");
