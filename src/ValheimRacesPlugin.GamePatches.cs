@@ -175,13 +175,13 @@ public partial class ValheimRacesPlugin
 			Transform ears = player.transform.Find("Ears");
 			if (ears != null)
 			{
-				Instance.FixEarMaterials(ears, false);
+				Instance.FixAccessoryMaterials(ears, false);
 				Instance.ApplyColor(ears, earColor);
 			}
 			Transform orcEars = player.transform.Find("OrcEars");
 			if (orcEars != null)
 			{
-				Instance.FixEarMaterials(orcEars, false);
+				Instance.FixAccessoryMaterials(orcEars, false);
 				Instance.ApplyColor(orcEars, earColor);
 			}
 		}

@@ -61,11 +61,11 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
             var earsRoot = sitter.transform.Find("Ears");
             if (earsRoot != null)
             {
-                Instance.FixEarMaterials(earsRoot, false);
+                Instance.FixAccessoryMaterials(earsRoot, false);
                 Instance.ApplyColor(earsRoot, earColor);
             }
             var orcEarsRoot = sitter.transform.Find("OrcEars");
-            if (orcEarsRoot != null) { Instance.FixEarMaterials(orcEarsRoot, false); Instance.ApplyColor(orcEarsRoot, earColor); }
+            if (orcEarsRoot != null) { Instance.FixAccessoryMaterials(orcEarsRoot, false); Instance.ApplyColor(orcEarsRoot, earColor); }
 
             var eyes = head.Find("HighElfEyes");
             if (eyes != null)

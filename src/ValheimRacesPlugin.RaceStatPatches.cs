@@ -283,7 +283,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
     }
 
     [HarmonyPatch(typeof(Player), "UseEitr")]
-    private static class RaceNoEitrCostPatch
+    private static class RaceEitrCostPatch
     {
         private static void Prefix(Player __instance, ref float v)
         {

@@ -636,13 +636,13 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
         Transform existingEars = preview.transform.Find("Ears");
         if (existingEars != null)
         {
-            Instance.FixEarMaterials(existingEars, false); // Atualiza o estado da orelha e material
+            Instance.FixAccessoryMaterials(existingEars, false); // Atualiza o estado da orelha e material
             Instance.ApplyColor(existingEars, earColor);     // Força a propagação instantânea para todas as malhas filhas
         }
         Transform existingOrcEars = preview.transform.Find("OrcEars");
         if (existingOrcEars != null)
         {
-            Instance.FixEarMaterials(existingOrcEars, false);
+            Instance.FixAccessoryMaterials(existingOrcEars, false);
             Instance.ApplyColor(existingOrcEars, earColor);
         }
 

@@ -283,12 +283,12 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
 
         // Re-establish skin colour on every apply pass and clear any leftover emission,
         // keeping the current shader. If body skin sharing fails, repaint once more.
-        FixEarMaterials(ears, forceStandardShader: false);
+        FixAccessoryMaterials(ears, forceStandardShader: false);
         ApplyColor(ears, color);
         bool trustSharedMaterial = ShareBodySkinMaterial(ears.gameObject, root, color);
         if (!trustSharedMaterial)
         {
-            FixEarMaterials(ears, forceStandardShader: false);
+            FixAccessoryMaterials(ears, forceStandardShader: false);
             ApplyColor(ears, color);
         }
     }
@@ -320,7 +320,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
         bool trustSharedMaterial = ShareBodySkinMaterial(ears.gameObject, root, color);
         if (!trustSharedMaterial)
         {
-            FixEarMaterials(ears, forceStandardShader: false);
+            FixAccessoryMaterials(ears, forceStandardShader: false);
             ApplyColor(ears, color);
         }
     }
@@ -384,13 +384,13 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
             GameObject instance = Object.Instantiate(OrcTuskPrefab, head);
             instance.name = childName;
             StripItemComponents(instance);
-            FixEarMaterials(instance.transform, forceStandardShader: true);
+            FixAccessoryMaterials(instance.transform, forceStandardShader: true);
             tusk = instance.transform;
         }
         tusk.localPosition = position;
         tusk.localRotation = Quaternion.Euler(rotation);
         tusk.localScale = scale;
-        FixEarMaterials(tusk, forceStandardShader: true);
+        FixAccessoryMaterials(tusk, forceStandardShader: true);
     }
 
     private void ApplyHornDirect(Transform root, bool isFemale)
@@ -417,7 +417,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
             horn = attached.transform;
         }
 
-        FixEarMaterials(horn, forceStandardShader: false);
+        FixAccessoryMaterials(horn, forceStandardShader: false);
     }
 
     private void ApplyHighElfEyesDirect(Player p, Transform head)
@@ -505,7 +505,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
             Object.DestroyImmediate(attachment.gameObject);
     }
 
-    private void FixEarMaterials(Transform t, bool forceStandardShader = true)
+    private void FixAccessoryMaterials(Transform t, bool forceStandardShader = true)
     {
         if (t == null) return;
 
