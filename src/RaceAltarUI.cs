@@ -353,8 +353,7 @@ public static class RaceAltarUI
         {
             // Fallback-only: the banner image already carries the god's details,
             // so this text is only shown when that asset is missing.
-            string tooltip = ValheimRacesPlugin.GetRaceTooltipText(god);
-            CreateText(card.transform, tooltip, new Vector2(0, -30), 15);
+            CreateText(card.transform, ValheimRacesPlugin.GetRaceTooltipText(god), new Vector2(0, -30), 15);
         }
 
         if (banner != null)
@@ -437,8 +436,7 @@ public static class RaceAltarUI
         var inv = player.GetInventory();
         if (inv == null) return;
 
-        int owned = CountItemByPrefabName(inv, costItem);
-        if (owned < costAmount)
+        if (CountItemByPrefabName(inv, costItem) < costAmount)
         {
             player.Message(MessageHud.MessageType.Center,
                 ValheimRacesPlugin.Fmt(ValheimRacesPlugin.Text_ChampionCustoInsuficiente.Value, costAmount, costItem));
@@ -460,8 +458,7 @@ public static class RaceAltarUI
         var inv = player.GetInventory();
         if (inv == null) return;
 
-        int owned = CountItemByPrefabName(inv, costItem);
-        if (owned < costAmount)
+        if (CountItemByPrefabName(inv, costItem) < costAmount)
         {
             player.Message(MessageHud.MessageType.Center,
                 ValheimRacesPlugin.Fmt(ValheimRacesPlugin.Text_UiMoedaInsuficiente.Value, costAmount, costItem));

@@ -68,8 +68,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
 
                 if (!headless && raceChanged)
                 {
-                    string key = GetVisualKey(p);
-                    if (!string.IsNullOrWhiteSpace(key) && OriginalSkinColors.TryGetValue(key, out Vector3 originalSkin))
+                    if (!string.IsNullOrWhiteSpace(visualKey) && OriginalSkinColors.TryGetValue(visualKey, out Vector3 originalSkin))
                         ApplySkin(p, originalSkin);
                     else
                         ApplySkin(p, Vector3.one);

@@ -3,7 +3,6 @@ using HarmonyLib;
 using BepInEx.Configuration;
 using UnityEngine;
 using UnityEngine.UI;
-using TMPro;
 using System;
 using System.Text;
 using System.Collections.Generic;
@@ -118,10 +117,10 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
                             foreach (var t in localPlayer.transform.GetComponentsInChildren<Transform>(true))
                                 liveBoneNames.Add(t.name);
 
-                            int matches = smr.bones.Length, mismatches = 0;
+                            int mismatches = 0;
                             foreach (var b in smr.bones)
                                 if (b == null || !liveBoneNames.Contains(b.name)) mismatches++;
-                            matches = smr.bones.Length - mismatches;
+                            int matches = smr.bones.Length - mismatches;
                             Out("[vr_inspecionar]      bones: " + matches + "/" + smr.bones.Length +
                                 " batem por nome com o esqueleto do player local (rootBone='" + (smr.rootBone != null ? smr.rootBone.name : "null") + "')");
                         }
@@ -659,8 +658,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
 
         // 1) Desfaz o bonus da raca anterior (aritmetica simples sobre os
         //    atributos atuais).
-        string previousRace = string.IsNullOrEmpty(previouslyApplied) ? null : previouslyApplied;
-        if (previousRace != null && RaceMmoAttributeBonus.TryGetValue(previousRace, out int[] prevBonus))
+        if (!string.IsNullOrEmpty(previouslyApplied) && RaceMmoAttributeBonus.TryGetValue(previouslyApplied, out int[] prevBonus))
         {
             for (int i = 0; i < MmoParamNames.Length; i++)
             {

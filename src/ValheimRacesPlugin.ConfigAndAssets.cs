@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using TMPro;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.UI;
@@ -96,10 +95,9 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
             float damage = cfg.BlockAuraDamage;
             if (damage <= 0f) return;
 
-            bool isFrost = cfg.BlockAuraIsFrost;
             HitData hit = new HitData();
             hit.m_damage.m_damage = 0f;
-            if (isFrost) hit.m_damage.m_frost = damage;
+            if (cfg.BlockAuraIsFrost) hit.m_damage.m_frost = damage;
             else hit.m_damage.m_fire = damage;
 
             Vector3 dir = attacker.transform.position - p.transform.position;

@@ -473,11 +473,11 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
                 }
 
                 ReRegisterSecretCodeCommands();
-                base.Logger.LogInfo("Config recarregado automaticamente.");
+                Logger.LogInfo("Config recarregado automaticamente.");
             }
             catch (Exception e)
             {
-                base.Logger.LogWarning($"Erro ao monitorar config: {e.Message}");
+                Logger.LogWarning($"Erro ao monitorar config: {e.Message}");
             }
         }
         finally

@@ -125,8 +125,8 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
                 }
                 catch (Exception ex)
                 {
-                    if (ValheimRacesPlugin.Instance != null)
-                        ValheimRacesPlugin.Instance.Logger.LogWarning("[ValheimRaces] Falha ao ler bioma atual pra oscilação de vida: " + ex.Message);
+                    if (Instance != null)
+                        Instance.Logger.LogWarning("[ValheimRaces] Falha ao ler bioma atual pra oscilação de vida: " + ex.Message);
                 }
             }
 
@@ -436,7 +436,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
             string race = GetRace(attackerPlayer);
             RaceConfig attackerCfg;
             if (string.IsNullOrWhiteSpace(race) ||
-                !ValheimRacesPlugin.Races.TryGetValue(race, out attackerCfg) ||
+                !Races.TryGetValue(race, out attackerCfg) ||
                 !attackerCfg.UseRacialAbility.Value)
                 return;
 
@@ -542,8 +542,8 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
             }
             catch (Exception ex)
             {
-                if (ValheimRacesPlugin.Instance != null)
-                    ValheimRacesPlugin.Instance.Logger.LogWarning(string.Format("[ValheimRaces] RaceCombatDamagePatch.Prefix deu exception (ignorando, dano segue sem bônus racial): {0}", ex));
+                if (Instance != null)
+                    Instance.Logger.LogWarning(string.Format("[ValheimRaces] RaceCombatDamagePatch.Prefix deu exception (ignorando, dano segue sem bônus racial): {0}", ex));
             }
         }
 
@@ -588,8 +588,8 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
             }
             catch (Exception ex)
             {
-                if (ValheimRacesPlugin.Instance != null)
-                    ValheimRacesPlugin.Instance.Logger.LogWarning(string.Format("[ValheimRaces] RaceCombatDamagePatch.Postfix deu exception (ignorando): {0}", ex));
+                if (Instance != null)
+                    Instance.Logger.LogWarning(string.Format("[ValheimRaces] RaceCombatDamagePatch.Postfix deu exception (ignorando): {0}", ex));
             }
         }
     }
@@ -625,8 +625,8 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
             }
             catch (Exception ex)
             {
-                if (ValheimRacesPlugin.Instance != null)
-                    ValheimRacesPlugin.Instance.Logger.LogWarning(string.Format("[ValheimRaces] RaceResistancePatch.Postfix deu exception (ignorando): {0}", ex));
+                if (Instance != null)
+                    Instance.Logger.LogWarning(string.Format("[ValheimRaces] RaceResistancePatch.Postfix deu exception (ignorando): {0}", ex));
             }
         }
     }
@@ -651,8 +651,8 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
             }
             catch (Exception ex)
             {
-                if (ValheimRacesPlugin.Instance != null)
-                    ValheimRacesPlugin.Instance.Logger.LogWarning(string.Format("[ValheimRaces] RaceXpGainPatch.Prefix deu exception (ignorando): {0}", ex));
+                if (Instance != null)
+                    Instance.Logger.LogWarning(string.Format("[ValheimRaces] RaceXpGainPatch.Prefix deu exception (ignorando): {0}", ex));
             }
         }
     }

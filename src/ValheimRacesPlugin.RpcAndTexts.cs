@@ -561,8 +561,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
     private ConfigEntry<string> TextConfig(string group, string name, string defaultValue)
     {
         ConfigEntry<string> entry = TextConfigFile.Bind(group, name, defaultValue, "Texto exibido pro jogador. Pode traduzir/editar livremente — vale pra todo mundo no servidor.");
-        SyncedConfigEntry<string> sync = ModConfigSync.AddConfigEntry(entry);
-        sync.SynchronizedConfig = true;
+        ModConfigSync.AddConfigEntry(entry).SynchronizedConfig = true;
         return entry;
     }
 

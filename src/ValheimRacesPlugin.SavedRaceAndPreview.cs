@@ -8,7 +8,6 @@ using System.Reflection;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using TMPro;
 
 public partial class ValheimRacesPlugin : BaseUnityPlugin
 {
@@ -151,8 +150,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
         if (player == null) return 0;
         try
         {
-            long v = player.GetPlayerID();
-            if (v != 0L) return v;
+            return player.GetPlayerID();
         }
         catch {  }
         return 0L;
@@ -427,7 +425,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
         try
         {
             if (ZNet.instance == null) return false;
-            return ZNet.instance.IsServer() && !(ZNet.instance.GetNrOfPlayers() > 1);
+            return ZNet.instance.IsServer() && ZNet.instance.GetNrOfPlayers() <= 1;
         }
         catch
         {
@@ -454,7 +452,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
         string name = null;
         try { name = profile.GetName(); } catch { }
 
-        string race = !UserJustClickedRacePending ? null : _sessionSelectedPreviewRace;
+        string race = UserJustClickedRacePending ? _sessionSelectedPreviewRace : null;
 
         // Validação: a raça explícita só vale se o nome digitado (campo de texto) corresponde ao perfil atual.
         if (!string.IsNullOrWhiteSpace(name) && !string.IsNullOrWhiteSpace(race))
@@ -482,7 +480,7 @@ public partial class ValheimRacesPlugin : BaseUnityPlugin
             _typedNamePreview = null;
         }
 
-        string targetRace = !(string.IsNullOrWhiteSpace(race) || !IsRaceEnabled(race)) ? race : null;
+        string targetRace = !string.IsNullOrWhiteSpace(race) && IsRaceEnabled(race) ? race : null;
 
         if (string.IsNullOrWhiteSpace(targetRace) && !string.IsNullOrWhiteSpace(name))
         {

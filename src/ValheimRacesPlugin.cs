@@ -330,11 +330,10 @@ using UnityEngine.SceneManagement;
         /// com log.</summary>
         static Piece.Requirement[] ParseAltarRecipe(ObjectDB objectDB, string recipe)
         {
-            var list = new System.Collections.Generic.List<Piece.Requirement>();
+            var list = new List<Piece.Requirement>();
             if (!string.IsNullOrWhiteSpace(recipe))
             {
-                string[] parts = recipe.Split(',');
-                foreach (string raw in parts)
+                foreach (string raw in recipe.Split(','))
                 {
                     string[] kv = raw.Split(':');
                     if (kv.Length != 2) continue;
@@ -427,7 +426,7 @@ using UnityEngine.SceneManagement;
             }
         }
 
-        System.Collections.IEnumerator ApplyRaceDelayed(Player p, WaitForSeconds wait, int generation)
+        IEnumerator ApplyRaceDelayed(Player p, WaitForSeconds wait, int generation)
         {
             yield return wait;
             if (p == null) yield break;
@@ -454,7 +453,7 @@ using UnityEngine.SceneManagement;
             StartCoroutine(ForceSkinRefresh(p, race));
         }
 
-        System.Collections.IEnumerator ForceSkinRefresh(Player p, string race)
+        IEnumerator ForceSkinRefresh(Player p, string race)
         {
             yield return null;
             ForceSkinNow(p, race);

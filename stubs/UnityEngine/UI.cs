@@ -1,4 +1,4 @@
-// Stand-in for Unity's UI modules (UnityEngine.UI, Events, EventSystems, SceneManagement, TMPro): components as plain data.
+// Stand-in for Unity's UI modules (UnityEngine.UI, Events, EventSystems, SceneManagement): components as plain data.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -26,8 +26,6 @@ namespace UnityEngine.Events
         public void Invoke(T0 arg0) { foreach (UnityAction<T0> a in calls.ToArray()) a(arg0); }
     }
 }
-// TextMeshPro is not used by the plug-in; one type keeps `using TMPro;` compiling (an empty namespace is not emitted)
-namespace TMPro { public class TMP_Text : UnityEngine.UI.MaskableGraphic { public string text = ""; } }
 
 namespace UnityEngine
 {
